@@ -1,0 +1,44 @@
+using System.Linq;
+
+internal sealed class CredentialStore(AccountDatabase configManager) : ICredentialRepository {
+	private readonly AccountDatabase database = configManager ?? throw new System.ArgumentNullException(StringTable.Get(44058));
+
+	private static IdNamePair ToSummary(AccountRecord c) {
+		return new IdNamePair { ID = c.ID, Name = c.Name };
+	}
+
+	public System.Collections.Generic.IEnumerable<IdNamePair> GetAllSummaries() {
+		return database.GetAccounts().Select(ToSummary);
+	}
+
+	/// <summary>
+	/// Throws when the id matches no account rather than returning null.
+	/// </summary>
+	public PasswordInfo GetPassword(string id) {
+		var account = database.FindAccount(id) ??
+		                             throw new System.ArgumentException(
+			                             StringTable.Get(44136),
+			                             StringTable.Get(44155));
+
+		// Raw password bytes are wiped in the finally block once decoded, even if decoding or
+		// Release throws.
+		byte[] bytes = account.GetPasswordBytes();
+		try {
+			var info = new PasswordInfo {
+				Password = System.Text.Encoding.UTF8.GetString(bytes)
+			};
+			// Release runs only after a successful decode.
+			database.Release();
+			return info;
+		}
+		finally {
+			ByteArrayStreamExtensions.ClearBytes(bytes);
+		}
+	}
+
+	public IdNamePair FindSummary(string name) {
+		// Returns null when no account matches the name.
+		var account = database.FindAccount(name);
+		return account is null ? null : ToSummary(account);
+	}
+}

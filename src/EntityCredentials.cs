@@ -1,0 +1,11 @@
+/// <summary>
+/// Returned on creation, with the generated password in plain text.
+/// </summary>
+public sealed class EntityCredentials : Entity {
+
+  public string Password {
+    get;
+    set;
+  }
+
+}

@@ -1,0 +1,72 @@
+internal static class MailParser {
+    public enum BodyType {
+        None = 0,
+        SevenBit,
+        EightBitMime,
+        BinaryMime
+    }
+    private static class MailKeywords {
+        public const string BodyKeyword = "body=";
+        public const string SizeKeyword = "size=";
+        public const string SevenBit = "7bit";
+        public const string EightBitMime = "8bitmime";
+        public const string BinaryMime = "binarymime";
+    }
+    /// <summary>
+    /// Returns false only when the marker is absent. Once it is found, the result is true even when
+    /// no body token follows, and body then stays None.
+    /// </summary>
+    public static bool TryParseBodyType(string ehlo, out BodyType body) {
+        switch (ehlo.IndexOf(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40280), System.StringComparison.InvariantCultureIgnoreCase)) {
+            case -1:
+                body = BodyType.None;
+                return false;
+            case var x:
+                body = BodyType.None;
+                // Parsing starts one character past where the match begins, and tokens are
+                // lowercased so the keyword checks are case-insensitive.
+                var items = ehlo[(x + 1)..].Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+                for (x = 0; x < items.Length; ++x) {
+                    var item = items[x];
+                    // Every token is checked, so if a body token repeats, the last one wins. An
+                    // unrecognised value resets body to None.
+                    if (item.StartsWith(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40282))) {
+                        body = item[StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40282).Length..] switch {
+                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40352) => BodyType.SevenBit,
+                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40359) => BodyType.EightBitMime,
+                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40366) => BodyType.BinaryMime,
+                            _ => BodyType.None,
+                        };
+                    }
+                }
+                return true;
+        }
+    }
+    /// <summary>
+    /// Only the part after the first colon is used. An input with no colon gives null and false.
+    /// </summary>
+    public static bool TryParseAddress(string mailAddress, out string email) {
+        switch (mailAddress.IndexOf(':')) {
+            case -1: {
+                email = null;
+                return false;
+            }
+            case int i: {
+                var t = mailAddress[(i + 1)..].Trim();
+                // An address in angle brackets is returned without them, trimmed.
+                if (t.Length > 0 && t[0] == '<') {
+                    var index = t.IndexOf('>');
+                    if (index != -1) {
+                        var x = t.Substring(1, index - 1).Trim();
+                        email = x;
+                        return true;
+                    }
+                }
+                // Without a closing '>' the remainder is returned as is, leading '<' included. An
+                // empty remainder still returns true with an empty string.
+                email = t;
+                return true;
+            }
+        }
+    }
+}

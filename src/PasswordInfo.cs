@@ -1,0 +1,11 @@
+/// <summary>
+/// Carries a newly issued password.
+/// </summary>
+public sealed class PasswordInfo {
+
+  public string Password {
+    get;
+    set;
+  }
+
+}

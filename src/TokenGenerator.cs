@@ -1,0 +1,29 @@
+using System.Linq;
+
+internal static class TokenGenerator {
+    private static readonly int DefaultLength = 16;
+    private static readonly byte[] TokenAlphabet = StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40250)
+        .Select(c => (byte)c)
+        .ToArray();
+    /// <summary>
+    /// Each byte is a character taken from TokenAlphabet. When length is null, 16 bytes are made,
+    /// and a negative length throws.
+    /// </summary>
+    public static byte[] Generate(int? length = null) {
+        using System.Security.Cryptography.RandomNumberGenerator c = System.Security.Cryptography.RandomNumberGenerator.Create();
+        var dataLength = length ?? DefaultLength;
+        var result = new byte[dataLength];
+        for (int i = 0; i < dataLength; i++) {
+            result[i] = Next(c);
+        }
+        return result;
+        static byte Next(System.Security.Cryptography.RandomNumberGenerator c) {
+            byte[] data = new byte[1];
+            do {
+                c.GetBytes(data);
+            } while (false);
+            // The random byte is reduced modulo the alphabet size to pick a character.
+            return TokenAlphabet[data[0] % TokenAlphabet.Length];
+        }
+    }
+}
