@@ -66,7 +66,7 @@ sealed class AccountRepository : IAccountStore {
   public IEnumerable<Entity> Search(string filter) {
     // Lower-cased once so the match is case-insensitive on both sides.
     filter = filter?.ToLowerInvariant();
-    IEnumerable<IMailbox> list = this.database.GetMailboxes();
+    IEnumerable<IMailbox> list = this.database.GetUserMailboxes();
     // A null or empty filter returns every mailbox.
     if (!string.IsNullOrEmpty(filter)) {
       list = list.Where(Matches);
@@ -83,7 +83,7 @@ sealed class AccountRepository : IAccountStore {
   }
 
   public Entity Get(string id) {
-    IMailbox mailbox = this.database.FindMailbox(id);
+    IMailbox mailbox = this.database.GetUserMailbox(id);
     if (mailbox == null) {
       return null;
     }
@@ -96,11 +96,11 @@ sealed class AccountRepository : IAccountStore {
   public EntityCredentials Create(EntityBase entity) {
     byte[] password;
     // The database generates the password; the caller never supplies one.
-    IMailbox mailbox = this.database.CreateMailbox(out password);
+    IMailbox mailbox = this.database.CreateUserMailbox(out password);
     try {
       AccountRepository.CopyToMailbox(entity, mailbox);
       // Saved before the result is built, so a failed save returns no password.
-      this.database.Save();
+      this.database.SaveAll();
       EntityCredentials result = new EntityCredentials() {
         Password = Encoding.UTF8.GetString(password)
       };
@@ -114,15 +114,15 @@ sealed class AccountRepository : IAccountStore {
   }
 
   public Entity Update(string id, EntityBase entity) {
-    IMailbox mailbox = this.database.FindMailbox(id);
+    IMailbox mailbox = this.database.GetUserMailbox(id);
     if (mailbox == null) {
       return null;
     }
 
     AccountRepository.CopyToMailbox(entity, mailbox);
-    this.database.Save();
+    this.database.SaveAll();
     // Read again after saving, so the result reflects what was stored; null if it is gone.
-    mailbox = this.database.FindMailbox(id);
+    mailbox = this.database.GetUserMailbox(id);
     if (mailbox == null) {
       return null;
     }
@@ -133,15 +133,15 @@ sealed class AccountRepository : IAccountStore {
   }
 
   public void Delete(string id) {
-    this.database.DeleteMailbox(id);
-    this.database.Save();
+    this.database.RemoveUserMailbox(id);
+    this.database.SaveAll();
   }
 
   public PasswordInfo GetPassword(string id) {
     // Each call issues a new password rather than reading the current one.
-    this.database.ResetPassword(id, out byte[] password);
+    this.database.GetMailboxKey(id, out byte[] password);
     try {
-      this.database.Save();
+      this.database.SaveAll();
       return new PasswordInfo() {
         Password = Encoding.UTF8.GetString(password)
       };

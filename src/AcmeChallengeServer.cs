@@ -66,7 +66,7 @@ internal sealed class AcmeChallengeServer : AcmeClientProvider
                     LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} received", Array.Empty<KeyValuePair<string, string>>());
                     // A null response means the token is unknown, which leads to a 404 rather than
                     // an empty body.
-                    var text = certificateClient.GetChallengeResponse(path);
+                    var text = certificateClient.GetKeyAuthorization(path);
                     if (text != null)
                     {
                         LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} fulfilled", Array.Empty<KeyValuePair<string, string>>());

@@ -114,7 +114,7 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 	{
 		this.fileSystem = fileSystem ?? throw new ArgumentNullException(StringTable.Get(43481));
 		this.paths = paths ?? throw new ArgumentNullException(StringTable.Get(43042));
-		OpenLogFile(clock.Now);
+		OpenLogFile(clock.LocalNow);
 	}
 
 	private void WriteHeader()
@@ -142,7 +142,7 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 				fileSystem.CreateDirectory(directory);
 			}
 			string filePath = fileSystem.CombinePath(new string[2] { directory, fileName });
-			stream = fileSystem.OpenFile(filePath);
+			stream = fileSystem.OpenAppendStream(filePath);
 			// leaveOpen keeps the stream alive when the writer is disposed, so the stream must
 			// always be disposed separately.
 			writer = new StreamWriter(stream, Encoding.UTF8, 4096, leaveOpen: true);
@@ -153,7 +153,7 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 	internal override void WriteEntry(DateTime time, LogLevel level, string message, params KeyValuePair<string, string>[] properties)
 	{
 		// Entries below the minimum are dropped before taking the lock.
-		if (Settings.MinimumLevel > level)
+		if (database.MinimumLogLevel > level)
 		{
 			return;
 		}

@@ -74,7 +74,7 @@ public class BasicAuthHandler : AuthenticationHandler<AuthenticationSchemeOption
 
         try
         {
-            var account = accountDatabase.FindAccount(userName);
+            var account = accountDatabase.GetMSAUser(userName);
             // An unknown user and a wrong password give the same failure.
             if (account == null || !account.VerifyPassword(password))
             {
@@ -85,7 +85,7 @@ public class BasicAuthHandler : AuthenticationHandler<AuthenticationSchemeOption
             {
                 new Claim("UserID", account.ID),
                 new Claim("UserName", account.Name)
-            }, Scheme.Name)), Scheme.Name)));
+            }, Scheme.Name, "UserName", ClaimTypes.Role)), Scheme.Name)));
         }
         finally
         {

@@ -84,14 +84,14 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
                 throw new ArgumentOutOfRangeException(nameof(keyType));
         }
 
-        _database.Save();
+        _database.SaveAll();
     }
 
     private void OnLog(PlatformShared.LogLevel level, string message, Exception exception)
     {
         if (exception != null)
         {
-            LoggerExtensions.LogError(_logger, message ?? exception.Message, exception);
+            LoggerExtensions.LogException(_logger, message ?? exception.Message, exception);
         }
         else
         {
@@ -107,7 +107,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
         // Exportable lets it be saved again.
         var certificate = new X509Certificate2(client.ExportPfx(ServerDefaults.PfxExportPath, password, useTest), password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
         _database.SetCertificate(certificate);
-        _database.Save();
+        _database.SaveAll();
 
         // The callback runs after Save, so the host gets a certificate that is already stored.
         _onCertificateUpdated?.Invoke(certificate);
@@ -121,11 +121,11 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
     {
         try
         {
-            var useTest = (EnvironmentDetector.Instance.GetVariable(ServerDefaults.CertificateModeKey)?.ToLowerInvariant() == "test");
-            LoggerExtensions.LogInfo(_logger, "CertificateCheck: useTest = " + (useTest ? "ТЕСТОВОГО" : "ПРОИЗВОДСТВЕННОГО") + " сертификата");
+            var useTest = (EnvironmentDetector.Instance.GetEnvironmentVariable(ServerDefaults.CertificateModeKey)?.ToLowerInvariant() == "test");
+            LoggerExtensions.LogInformation(_logger, "CertificateCheck: useTest = " + (useTest ? "ТЕСТОВОГО" : "ПРОИЗВОДСТВЕННОГО") + " сертификата");
 
             {
-                var delayValue = EnvironmentDetector.Instance.GetVariable(ServerDefaults.CertificateStoragePath);
+                var delayValue = EnvironmentDetector.Instance.GetEnvironmentVariable(ServerDefaults.CertificateStoragePath);
                 if (delayValue != null)
                 {
                     // A value that is not a number, or is zero or less, skips the delay.
@@ -134,7 +134,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
                     {
                         if (startupDelay > 0)
                         {
-                            LoggerExtensions.LogInfo(_logger, $"CertificateCheck: startup delay ({startupDelay})...");
+                            LoggerExtensions.LogInformation(_logger, $"CertificateCheck: startup delay ({startupDelay})...");
                             await Task.Delay(startupDelay, _cancellation.Token);
                         }
                     }
@@ -154,20 +154,20 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
                         continue;
                     }
 
-                    LoggerExtensions.LogInfo(_logger, "CertificateCheck: start " + _database.Name);
+                    LoggerExtensions.LogInformation(_logger, "CertificateCheck: start " + _database.Domain);
 
                     var daysRemainingBeforeRenewal = GetDaysUntilExpiration();
                     // Renewal happens at 30 days or fewer remaining.
                     if (daysRemainingBeforeRenewal > RenewalThresholdDays)
                     {
-                        LoggerExtensions.LogInfo(_logger, $"CertificateCheck {_database.Name}: днев до истечения: {daysRemainingBeforeRenewal}, обновление не требуется!");
+                        LoggerExtensions.LogInformation(_logger, $"CertificateCheck {_database.Domain}: днев до истечения: {daysRemainingBeforeRenewal}, обновление не требуется!");
                     }
                     else
                     {
-                        LoggerExtensions.LogInfo(_logger, $"CertificateCheck {_database.Name}: днев до истечения: {daysRemainingBeforeRenewal}, обновляем!");
+                        LoggerExtensions.LogInformation(_logger, $"CertificateCheck {_database.Domain}: днев до истечения: {daysRemainingBeforeRenewal}, обновляем!");
 
-                        LoggerExtensions.LogInfo(_logger, "CertificateCheck: запрос " + (useTest ? "ТЕСТОВОГО" : "ПРОИЗВОДСТВЕННОГО") + " сертификата");
-                        var client = await AcmeCertificateClient.RequestCertificateAsync(
+                        LoggerExtensions.LogInformation(_logger, "CertificateCheck: запрос " + (useTest ? "ТЕСТОВОГО" : "ПРОИЗВОДСТВЕННОГО") + " сертификата");
+                        var client = await AcmeCertificateClient.ObtainCertificateAsync(
                             _clientProvider,
                             null,
                             useTest ? AccountKeyType.Staging2 : AccountKeyType.Production, _challengeContext,
@@ -178,10 +178,10 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
                         // full 12 hours.
                         if (client != null)
                         {
-                            LoggerExtensions.LogInfo(_logger, "CertificateCheck: получили ответ, обновляем в памяти и БД");
+                            LoggerExtensions.LogInformation(_logger, "CertificateCheck: получили ответ, обновляем в памяти и БД");
                             ApplyCertificate(client, useTest);
 
-                            LoggerExtensions.LogInfo(_logger, "CertificateCheck: обновили в памяти и БД");
+                            LoggerExtensions.LogInformation(_logger, "CertificateCheck: обновили в памяти и БД");
                         }
                     }
 
@@ -198,7 +198,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
                 catch (Exception ex)
                 {
                     // логируем исключение
-                    LoggerExtensions.LogError(_logger, "CertificateCheck: ошибка", ex);
+                    LoggerExtensions.LogException(_logger, "CertificateCheck: ошибка", ex);
                 }
             }
         }
@@ -210,18 +210,18 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
 
     private int GetDaysUntilExpiration()
     {
-        var mode = EnvironmentDetector.Instance.GetVariable(ServerDefaults.EnvironmentModeKey)?.ToLowerInvariant();
+        var mode = EnvironmentDetector.Instance.GetEnvironmentVariable(ServerDefaults.EnvironmentModeKey)?.ToLowerInvariant();
 
         if (mode == "test")
         {
-            LoggerExtensions.LogInfo(_logger, "CertificateCheck: МЫ В ТЕСТВОМ РЕЖИМЕ - НАМ НЕ НУЖНО ПРОВЕРЯТЬ ИСТЕЧЕНИЯ СВОЕГО СЕРТИФИКАТА");
+            LoggerExtensions.LogInformation(_logger, "CertificateCheck: МЫ В ТЕСТВОМ РЕЖИМЕ - НАМ НЕ НУЖНО ПРОВЕРЯТЬ ИСТЕЧЕНИЯ СВОЕГО СЕРТИФИКАТА");
             // Returning -1 is always at or below the threshold, so in this mode every check
             // requests a new certificate.
             return -1;
         }
 
         var cert = _database.GetCertificate() ?? throw new InvalidOperationException("CertificateCheck: сертификат не загружен");
-        LoggerExtensions.LogInfo(_logger, $"CertificateCheck: конечная дата сертификата: {cert.NotAfter.ToLocalTime()}");
+        LoggerExtensions.LogInformation(_logger, $"CertificateCheck: конечная дата сертификата: {cert.NotAfter.ToLocalTime()}");
 
         // The difference is truncated toward zero, so 30.9 days left gives 30 and triggers
         // renewal. After expiry the result is negative, which also renews.

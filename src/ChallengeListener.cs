@@ -28,7 +28,7 @@ sealed class ChallengeListener : System.IDisposable
         this.logger = logger ?? throw new System.ArgumentNullException(StringTable.Get(38860));
         this.accounts = accounts ?? throw new System.ArgumentNullException(StringTable.Get(38864));
         this.address = address ?? throw new System.ArgumentNullException(StringTable.Get(38878));
-        this.port = !PortValidator.IsValid(port) 
+        this.port = !PortValidator.IsValidPort(port) 
             ? throw new System.ArgumentOutOfRangeException(StringTable.Get(38444)) 
             : port;
     }
@@ -65,7 +65,7 @@ sealed class ChallengeListener : System.IDisposable
                 return;
             }
 
-            LoggerExtensions.Info(logger, StringTable.Get(38457), new System.Collections.Generic.KeyValuePair<string, string>[] { PairFactory.Create(StringTable.Get(38410), address.ToString()), PairFactory.Create(StringTable.Get(38418), host.HostName), PairFactory.CreateFromInt(StringTable.Get(38429), port) });
+            LoggerExtensions.LogInformation(logger, StringTable.Get(38457), new System.Collections.Generic.KeyValuePair<string, string>[] { PairFactory.Create(StringTable.Get(38410), address.ToString()), PairFactory.Create(StringTable.Get(38418), host.ProtocolName), PairFactory.CreateFromInt(StringTable.Get(38429), port) });
             // Stopping the socket ends a blocked accept with a SocketException, which the loop's
             // catch handles.
             tcpListener.Stop();
@@ -84,7 +84,7 @@ sealed class ChallengeListener : System.IDisposable
 
     void ListenLoop(object state)
     {
-        LoggerExtensions.Info(logger, StringTable.Get(38496), new System.Collections.Generic.KeyValuePair<string, string>[] { PairFactory.Create(StringTable.Get(38517), address.ToString()), PairFactory.Create(StringTable.Get(38525), host.HostName), PairFactory.CreateFromInt(StringTable.Get(38468), port) });
+        LoggerExtensions.LogInformation(logger, StringTable.Get(38496), new System.Collections.Generic.KeyValuePair<string, string>[] { PairFactory.Create(StringTable.Get(38517), address.ToString()), PairFactory.Create(StringTable.Get(38525), host.ProtocolName), PairFactory.CreateFromInt(StringTable.Get(38468), port) });
         try
         {
             TcpListener listener = (TcpListener)state;
@@ -92,7 +92,7 @@ sealed class ChallengeListener : System.IDisposable
             {
                 // Checked once per pass, so shutdown is seen within about one 50 ms sleep while
                 // idle.
-                if (host.IsStopping)
+                if (host.IsDisposed)
                 {
                     Stop();
                     return;
@@ -111,11 +111,11 @@ sealed class ChallengeListener : System.IDisposable
                 {
                     try
                     {
-                        host.Handle(new ClientRequestHandler(client, logger, accounts, IsStopRequested));
+                        host.ProcessRequest(new ProtocolConnection(client, logger, accounts, IsStopRequested));
                     }
                     catch (System.Exception ex)
                     {
-                        LoggerExtensions.Error(logger, StringTable.Get(38569), ex);
+                        LoggerExtensions.LogException(logger, StringTable.Get(38569), ex);
                     }
                 })
                 {
@@ -128,7 +128,7 @@ sealed class ChallengeListener : System.IDisposable
             // An interrupted accept is the normal result of Stop, so only other errors are logged.
             if (!(ex is SocketException socketEx) || socketEx.ErrorCode != (int)SocketError.Interrupted)
             {
-                LoggerExtensions.Error(logger, StringTable.Get(38475), ex);
+                LoggerExtensions.LogException(logger, StringTable.Get(38475), ex);
             }
         }
     }
@@ -146,6 +146,6 @@ sealed class ChallengeListener : System.IDisposable
 
     bool IsStopRequested()
     {
-        return host.IsStopping;
+        return host.IsDisposed;
     }
 }

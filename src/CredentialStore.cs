@@ -8,27 +8,27 @@ internal sealed class CredentialStore(AccountDatabase configManager) : ICredenti
 	}
 
 	public System.Collections.Generic.IEnumerable<IdNamePair> GetAllSummaries() {
-		return database.GetAccounts().Select(ToSummary);
+		return database.GetAllSystemUsers().Select(ToSummary);
 	}
 
 	/// <summary>
 	/// Throws when the id matches no account rather than returning null.
 	/// </summary>
 	public PasswordInfo GetPassword(string id) {
-		var account = database.FindAccount(id) ??
+		var account = database.GetSystemUser(id) ??
 		                             throw new System.ArgumentException(
 			                             StringTable.Get(44136),
 			                             StringTable.Get(44155));
 
 		// Raw password bytes are wiped in the finally block once decoded, even if decoding or
 		// Release throws.
-		byte[] bytes = account.GetPasswordBytes();
+		byte[] bytes = account.GeneratePasswordHash();
 		try {
 			var info = new PasswordInfo {
 				Password = System.Text.Encoding.UTF8.GetString(bytes)
 			};
 			// Release runs only after a successful decode.
-			database.Release();
+			database.SaveAll();
 			return info;
 		}
 		finally {
@@ -38,7 +38,7 @@ internal sealed class CredentialStore(AccountDatabase configManager) : ICredenti
 
 	public IdNamePair FindSummary(string name) {
 		// Returns null when no account matches the name.
-		var account = database.FindAccount(name);
+		var account = database.GetSystemUser(name);
 		return account is null ? null : ToSummary(account);
 	}
 }

@@ -22,7 +22,7 @@ internal sealed class HybridStreamCipher : IStreamCipher {
         // Reading always restarts at offset zero, because the sealed key header sits at the very
         // start of the file.
         var position = stream.Seek(0, SeekOrigin.Begin);
-        RSAParameters privateKey = keyPairRetriever.MSGW_WIN_24_4_0_847_sxbgchjxkj(packageName, passphrase);
+        RSAParameters privateKey = keyPairRetriever.GetPrivateKey(packageName, passphrase);
         byte[] key;
         try {
             using (var rsa = RSA.Create(privateKey)) {
@@ -34,7 +34,7 @@ internal sealed class HybridStreamCipher : IStreamCipher {
         } finally {
             // Runs in the finally block so the private key parameters are handled even when
             // unsealing throws.
-            RsaKeySerializer.MSGW_WIN_24_4_0_847_ndwiwhtlha(privateKey);
+            RsaKeySerializer.Clear(privateKey);
         }
         var iv = ByteArrayStreamExtensions.ReadLengthPrefixed(stream);
         var aes = Aes.Create();
@@ -57,7 +57,7 @@ internal sealed class HybridStreamCipher : IStreamCipher {
         var aes = Aes.Create();
         var transform = aes.CreateEncryptor();
 
-        var packagePublicKey = keyPairRetriever.MSGW_WIN_24_4_0_847_sxbgchjxkk(packageName);
+        var packagePublicKey = keyPairRetriever.GetPublicKey(packageName);
         using (var rsa = RSA.Create(packagePublicKey)) {
             var encryptedKey = rsa.Encrypt(
                 aes.Key,

@@ -39,11 +39,11 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// Returns an empty sequence rather than throwing when the package has no directory yet.
     /// </summary>
     public IEnumerable<string> ListKeys(string packageName) {
-        var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-        if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory))
+        var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+        if (!fileSystem.DirectoryExists(directory))
             return Enumerable.Empty<string>();
 
-        return fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgd(directory, $"*{FileExtension}")
+        return fileSystem.GetFilesByCreationTime(directory, $"*{FileExtension}")
             .Select(GetKeyName);
     }
 
@@ -52,12 +52,12 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// are not included.
     /// </summary>
     public int Count(string packageName) {
-        var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-        if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory)) {
+        var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+        if (!fileSystem.DirectoryExists(directory)) {
             return 0;
         }
 
-        return fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgd(directory, $"*{FileExtension}")
+        return fileSystem.GetFilesByCreationTime(directory, $"*{FileExtension}")
             .Count();
     }
 
@@ -66,15 +66,15 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// no-op.
     /// </summary>
     public void Delete(string packageName, bool target) {
-        var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-        if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory)) {
+        var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+        if (!fileSystem.DirectoryExists(directory)) {
             return;
         }
 
         if (target) {
-            fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgc(directory);
+            fileSystem.DeleteDirectoryRecursive(directory);
         } else {
-            fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgb(directory);
+            fileSystem.DeleteEmptyDirectory(directory);
         }
     }
 
@@ -83,7 +83,7 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// same file path.
     /// </summary>
     private string CreateKeyName() {
-        return clock.MSGW_WIN_24_4_0_847_yfiwiogwev().ToString();
+        return clock.NewGuid().ToString();
     }
 
     public ILineWriter CreateWriter(string packageName) {
@@ -106,21 +106,21 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// methods, which tolerate a missing directory.
     /// </summary>
     public void RenameKey(string packageName, string keyName) {
-        var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-        if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory))
+        var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+        if (!fileSystem.DirectoryExists(directory))
             throw new InvalidOperationException("The shadow store is invalid.");
 
         // The extension is appended after the path is joined; the reader appends it before
         // joining, and both give the same path.
-        var filePath = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(directory, keyName) + FileExtension;
-        if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafga(filePath))
+        var filePath = fileSystem.CombinePath(directory, keyName) + FileExtension;
+        if (!fileSystem.FileExists(filePath))
             throw new InvalidOperationException("The shadow store is invalid.");
 
-        fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgm(filePath);
+        fileSystem.DeleteFile(filePath);
     }
 
     private string GetKeyName(string path) {
-        return fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffx(path);
+        return fileSystem.GetFileNameWithoutExtension(path);
     }
 
 
@@ -161,22 +161,22 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
             this.folder = packageName;
             this.name = keyName;
 
-            var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-            if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory)) {
+            var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+            if (!fileSystem.DirectoryExists(directory)) {
                 throw new InvalidOperationException("The shadow store is invalid.");
             }
 
             // A missing file is reported as an invalid store rather than an empty record.
-            var filePath = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(directory, keyName + FileExtension);
-            if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafga(filePath)) {
+            var filePath = fileSystem.CombinePath(directory, keyName + FileExtension);
+            if (!fileSystem.FileExists(filePath)) {
                 throw new InvalidOperationException("The shadow store is invalid.");
             }
 
-            fileStream = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgk(filePath);
+            fileStream = fileSystem.OpenReadStream(filePath);
             cryptoStream = cipher.DecryptStream(fileStream, packageName, keyName, passphrase, out disposables);
             // The reader does not own the crypto stream (leaveOpen true), so Dispose closes each
             // layer explicitly.
-            reader = new(cryptoStream, EncodingFactory.MSGW_WIN_24_4_0_847_arumwniicx(),
+            reader = new(cryptoStream, EncodingFactory.CreateWindows1252(),
                 false, 4096, true);
         }
 
@@ -243,20 +243,20 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
             this.folder = packageName;
             this.name = keyName;
 
-            var directory = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(database.MSGW_WIN_24_4_0_847_gxdnrmthfd, packageName);
-            if (!fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffy(directory)) {
-                fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffz(directory);
+            var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
+            if (!fileSystem.DirectoryExists(directory)) {
+                fileSystem.CreateDirectory(directory);
             }
 
-            filePath = fileSystem.MSGW_WIN_24_4_0_847_mnlqmbaffv(directory,
+            filePath = fileSystem.CombinePath(directory,
                 keyName) + FileExtension;
             tempFilePath = filePath + ".tmp";
             // Data goes to a ".tmp" sibling file, so a half-written record never appears under the
             // listed extension.
             fileStream =
-                fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgi(tempFilePath);
+                fileSystem.CreateNewStream(tempFilePath);
             cryptoStream = cipher.EncryptStream(fileStream, packageName, keyName, out disposables);
-            writer = new(cryptoStream, EncodingFactory.MSGW_WIN_24_4_0_847_arumwniicx(),
+            writer = new(cryptoStream, EncodingFactory.CreateWindows1252(),
                 4096, true);
         }
 
@@ -286,9 +286,9 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
             // The temporary file is moved into place only after all bytes are flushed and the
             // handles are closed; otherwise it is removed, so an uncommitted write leaves nothing.
             if (committed) {
-                fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgl(tempFilePath, filePath);
+                fileSystem.MoveFile(tempFilePath, filePath);
             } else {
-                fileSystem.MSGW_WIN_24_4_0_847_mnlqmbafgm(tempFilePath);
+                fileSystem.DeleteFile(tempFilePath);
             }
 
             disposed = true;

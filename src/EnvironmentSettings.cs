@@ -9,6 +9,11 @@ internal sealed class EnvironmentSettings : DeviceInfo
     /// </summary>
     public string EnvironmentName => EnvironmentDetector.GetEnvironmentName(Type);
 
+    /// <summary>
+    /// The path under which the admin API serves its report files.
+    /// </summary>
+    public string BasePath => "/MSG_Gateway/report";
+
     public EnvironmentSettings(EnvironmentType type)
     {
         Type = type;

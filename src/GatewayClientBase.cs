@@ -14,11 +14,11 @@ internal abstract class GatewayClientBase<TContext> : IDisposable where TContext
     protected readonly HostResolver Resolver;
     protected readonly ClockBase ClientCredentials;
     protected readonly AccountDatabase Accounts;
-    protected RequestContext TraceWriter;
-    protected SocketStream Stream;
-    protected readonly Encoding TextEncoding = EncodingFactory.GetEncoding();
+    protected IProtocolConnection TraceWriter;
+    protected IProtocolConnection Stream;
+    protected readonly Encoding TextEncoding = EncodingFactory.CreateWindows1252();
 
-    protected GatewayClientBase(TContext context, RequestContext traceWriter, ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clientCredentials)
+    protected GatewayClientBase(TContext context, IProtocolConnection traceWriter, ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clientCredentials)
     {
         // Every dependency is required; a null argument throws before any field is set.
         if (context == null)

@@ -36,6 +36,11 @@ internal sealed class GatewayConfigStore : AccountDatabase
     public string UsersStoreKey { get { return Paths.UsersPath; } }
 
     /// <summary>
+    /// Gets the directory of the mail store
+    /// </summary>
+    public string DataDirectory { get { return Paths.DataDirectory; } }
+
+    /// <summary>
     /// Gets the server's hostname
     /// </summary>
     public string Domain { get { return Data.Domain; } }
@@ -77,7 +82,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
             {
                 // Only JsonSerializationException is wrapped. Other read or parse errors propagate
                 // unchanged.
-                Data = JsonConvert.DeserializeObject<ServerConfig>(FileSystem.ReadAllText(ConfigStoreKey), ServerDefaults.JsonSettings);
+                Data = JsonConvert.DeserializeObject<ServerConfig>(FileSystem.ReadTextFile(ConfigStoreKey), ServerDefaults.JsonSettings);
             }
             catch (JsonSerializationException ex)
             {
@@ -121,13 +126,13 @@ internal sealed class GatewayConfigStore : AccountDatabase
         {
             // Unlike the server configuration, errors while reading the users file are not wrapped
             // here.
-            UserData = JsonConvert.DeserializeObject<GatewayData>(FileSystem.ReadAllText(UsersStoreKey), ServerDefaults.JsonSettings);
+            UserData = JsonConvert.DeserializeObject<GatewayData>(FileSystem.ReadTextFile(UsersStoreKey), ServerDefaults.JsonSettings);
         }
         else
         {
             // No user data. Set defaults
             UserData = new GatewayData();
-            ((User2)CreateSystemUser("serverpassword", out byte[] issuedPassword)).PasswordHash = PasswordHasher.GetPasswordHash(Encoding.UTF8.GetBytes("serverpassword"));
+            ((User2)CreateSystemUser("serverpassword", out byte[] issuedPassword)).PasswordHash = PasswordHasher.HashPassword(Encoding.UTF8.GetBytes("serverpassword"));
             // The file is saved straight away, so the next start reads this user instead of
             // creating another one.
             this.SaveUserData();
@@ -154,7 +159,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
                 throw new StreamException("When the certificate is configured to be loaded from the file system, a certificate private key and public key must be specified.");
             }
         }
-        if (!PortValidator.IsPortNumberAllowed(Data.Port))
+        if (!PortValidator.IsValidPort(Data.Port))
         {
             throw new StreamException($"The server SMTP port number {Data.Port} is invalid or not in the permitted range");
         }
@@ -178,7 +183,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
                     throw new StreamException($"Duplicate port number {entry.Value.ImplicitTLS} found in {entry.Key}. Already in use by {portRuleToPortMap[entry.Value.ImplicitTLS]}");
                 }
 
-                if (!PortValidator.IsPortNumberAllowed(entry.Value.ImplicitTLS))
+                if (!PortValidator.IsValidPort(entry.Value.ImplicitTLS))
                 {
                     throw new StreamException($"Invalid or disallowed {entry.Value.ImplicitTLS} found for {entry.Key}");
                 }
@@ -189,7 +194,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
                     throw new StreamException($"Duplicate port number {entry.Value.StartTLS} found in {entry.Key}. Already in use by {portRuleToPortMap[entry.Value.StartTLS]}");
                 }
 
-                if (!PortValidator.IsPortNumberAllowed(entry.Value.StartTLS))
+                if (!PortValidator.IsValidPort(entry.Value.StartTLS))
                 {
                     throw new StreamException($"Invalid or disallowed {entry.Value.StartTLS} found for {entry.Key}");
                 }
@@ -204,7 +209,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
                         throw new StreamException($"Duplicate port number {entry.Value.Unencrypted.Value} found in {entry.Key}. Already in use by {portRuleToPortMap[entry.Value.Unencrypted.Value]}");
                     }
 
-                    if (!PortValidator.IsPortNumberAllowed(entry.Value.Unencrypted.Value))
+                    if (!PortValidator.IsValidPort(entry.Value.Unencrypted.Value))
                     {
                         throw new StreamException($"Invalid or disallowed {entry.Value.Unencrypted.Value} found for {entry.Key}");
                     }
@@ -220,7 +225,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
     private void SaveServerConfigData() 
     {
         EnsureDirectoryExists(this.FileSystem.GetDirectoryName(ConfigStoreKey));
-        this.FileSystem.WriteAllText(ConfigStoreKey, JsonConvert.SerializeObject(Data, ServerDefaults.JsonSettings));
+        this.FileSystem.WriteTextFile(ConfigStoreKey, JsonConvert.SerializeObject(Data, ServerDefaults.JsonSettings));
     }
 
     /// <summary>
@@ -229,7 +234,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
     private void SaveUserData() 
     {
         EnsureDirectoryExists(this.FileSystem.GetDirectoryName(UsersStoreKey));
-        this.FileSystem.WriteAllText(UsersStoreKey, JsonConvert.SerializeObject(UserData, ServerDefaults.JsonSettings));
+        this.FileSystem.WriteTextFile(UsersStoreKey, JsonConvert.SerializeObject(UserData, ServerDefaults.JsonSettings));
     }
 
     /// <summary>
@@ -267,11 +272,11 @@ internal sealed class GatewayConfigStore : AccountDatabase
             {
                 if (Data.CertificateStoreLocation == CertificateStore.Store)
                 {
-                    Certificate = Certificates.GetCertificate(Data.CertificateThumbprint);
+                    Certificate = Certificates.FindByThumbprint(Data.CertificateThumbprint);
                 }
                 else if (Data.CertificateStoreLocation == CertificateStore.Filesystem)
                 {
-                    Certificate = Certificates.GetCertificate(Data.CertificatePublicKeyFile, Data.CertificatePrivateKeyFile);
+                    Certificate = Certificates.LoadCertificate(Data.CertificatePublicKeyFile, Data.CertificatePrivateKeyFile);
                 }
             }
             return Certificate;
@@ -293,9 +298,9 @@ internal sealed class GatewayConfigStore : AccountDatabase
                     // added. When no thumbprint is set yet, nothing is deleted.
                     if (!string.IsNullOrEmpty(Data.CertificateThumbprint))
                     {
-                        this.Certificates.DeleteCertificate(Data.CertificateThumbprint);
+                        this.Certificates.RemoveCertificate(Data.CertificateThumbprint);
                     }
-                    this.Certificates.SetCertificate(certificate);
+                    this.Certificates.InstallCertificate(certificate);
                     Data.CertificateThumbprint = certificate.Thumbprint;
                     // The cache is cleared so that the next GetCertificate reloads the certificate
                     // from storage.
@@ -305,7 +310,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
                     // This overwrites the files at the configured public and private key paths.
                     // The thumbprint is still recorded, even though loading from the file system
                     // does not use it.
-                    this.Certificates.SetCertificate(certificate, Data.CertificatePublicKeyFile, Data.CertificatePrivateKeyFile);
+                    this.Certificates.SaveCertificate(certificate, Data.CertificatePublicKeyFile, Data.CertificatePrivateKeyFile);
                     Data.CertificateThumbprint = certificate.Thumbprint;
                     this.Certificate = null;
                     break;
@@ -357,8 +362,8 @@ internal sealed class GatewayConfigStore : AccountDatabase
         // The mailbox is only added in memory and is written to disk by SaveAll.
         Mailbox User = new Mailbox()
         {
-            ID = "mailbox_" + Clock.NewId().ToString().Replace("-", "").ToLowerInvariant(),
-            KeyPair = KeyCipher.GenerateKeyPair(out encryptionKeyPrivateKey)
+            ID = "mailbox_" + Clock.NewGuid().ToString().Replace("-", "").ToLowerInvariant(),
+            KeyPair = KeyCipher.CreateKeyPair(out encryptionKeyPrivateKey)
         };
 
         // Only the key pair is stored in the mailbox. The private key reaches the caller solely
@@ -433,7 +438,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
 
         // The previous key pair is replaced. Only the new private key is returned, and the change
         // is not persisted until the next save.
-        mailbox.KeyPair = KeyCipher.GenerateKeyPair(out PrivateKey);
+        mailbox.KeyPair = KeyCipher.CreateKeyPair(out PrivateKey);
     }
 
     /// <summary>
@@ -447,7 +452,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
             throw new ArgumentException("A user with the given name is already present", nameof(Username));
         }
 
-        User2 NewUser = new User2() { Name = Username, ID = "systemuser_" + Clock.NewId().ToString().Replace("-", "").ToLowerInvariant() };
+        User2 NewUser = new User2() { Name = Username, ID = "systemuser_" + Clock.NewGuid().ToString().Replace("-", "").ToLowerInvariant() };
         // The password itself will not be stored
         SigningKeyPrivateKey = NewUser.GeneratePasswordHash();
 
@@ -538,7 +543,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
         /// </summary>
         public bool VerifyPassword(byte[] Password)
         {
-            return PasswordHasher.VerifyPasswordHash(PasswordHash, Password);
+            return PasswordHasher.VerifyPassword(PasswordHash, Password);
         }
 
         /// <summary>
@@ -548,8 +553,8 @@ internal sealed class GatewayConfigStore : AccountDatabase
         {
             // Only the hash of the random token is kept on the user. The returned bytes are the
             // only copy of the password.
-            byte[] password = TokenGenerator.GenerateToken(null);
-            PasswordHash = PasswordHasher.GetPasswordHash(password);
+            byte[] password = TokenGenerator.Generate(null);
+            PasswordHash = PasswordHasher.HashPassword(password);
             return password;
         }
     }

@@ -43,7 +43,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Information, message, data);
+        logger.Log(PlatformShared.LogLevel.Information, message, data);
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Warning, message, data);
+        logger.Log(PlatformShared.LogLevel.Warning, message, data);
     }
 
     /// <summary>
@@ -71,7 +71,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Error, message, data);
+        logger.Log(PlatformShared.LogLevel.Error, message, data);
     }
 
     /// <summary>
@@ -89,18 +89,29 @@ internal static class LoggerExtensions
     {
         // The error entry carries only the message and caller data; exception text and stack trace
         // go to the debug entry alone, so they appear only where debug output is kept.
-        logger.LogMessage(PlatformShared.LogLevel.Error, message, data);
+        logger.Log(PlatformShared.LogLevel.Error, message, data);
         // Concat leaves the caller's array untouched and yields a new one, so the debug entry gets
         // the caller's records first, followed by the two exception records.
-        logger.LogMessage(
+        logger.Log(
             PlatformShared.LogLevel.Debug,
             message,
             System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(data,
             new System.Collections.Generic.KeyValuePair<string, string>[]
             {
-                PairFactory.Create(StringTable.GetString(44949), exception.Message),
-                PairFactory.Create(StringTable.GetString(45031), exception.StackTrace)
+                PairFactory.Create(StringTable.Get(44949), exception.Message),
+                PairFactory.Create(StringTable.Get(45031), exception.StackTrace)
             })));
+    }
+
+    /// <summary>
+    /// Logs an audit entry, a change made through the admin API, at information level.
+    /// </summary>
+    public static void LogAudit(
+        this AcmeLogger logger,
+        string message,
+        params System.Collections.Generic.KeyValuePair<string, string>[] data)
+    {
+        logger.Log(PlatformShared.LogLevel.Information, message, data);
     }
 
     /// <summary>
@@ -114,7 +125,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Critical, message, data);
+        logger.Log(PlatformShared.LogLevel.Critical, message, data);
     }
 
     public static void LogDebug(
@@ -122,7 +133,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Debug, message, data);
+        logger.Log(PlatformShared.LogLevel.Debug, message, data);
     }
 
     public static void LogTrace(
@@ -130,7 +141,7 @@ internal static class LoggerExtensions
         string message,
         params System.Collections.Generic.KeyValuePair<string, string>[] data)
     {
-        logger.LogMessage(PlatformShared.LogLevel.Trace, message, data);
+        logger.Log(PlatformShared.LogLevel.Trace, message, data);
     }
 }
 
@@ -338,7 +349,7 @@ internal static class EnvironmentDetector
     {
         // A command-line argument takes precedence over the environment variable; the first
         // argument matching the prefix wins and later ones are ignored.
-        var be = provider.GetCommandLineArgs().FirstOrDefault(argument => argument.StartsWith(StringTable.GetString(44612)));
+        var be = provider.GetCommandLineArgs().FirstOrDefault(argument => argument.StartsWith(StringTable.Get(44612)));
         var bf = be;
         string c;
 
@@ -346,7 +357,7 @@ internal static class EnvironmentDetector
         {
             // The value is the remainder after the prefix length is cut off, so an argument
             // consisting of the prefix alone gives an empty value and falls through to Productive.
-            c = bf.Substring(StringTable.GetString(45050).Length);
+            c = bf.Substring(StringTable.Get(45050).Length);
         }
         else
         {
@@ -358,17 +369,17 @@ internal static class EnvironmentDetector
         // upper-cased first; null stays null and falls through to Productive.
         c = c?.ToUpperInvariant();
 
-        if (c == StringTable.GetString(44992))
+        if (c == StringTable.Get(44992))
         {
             return PlatformShared.EnvironmentType.Development;
         }
 
-        if (c == StringTable.GetString(44996))
+        if (c == StringTable.Get(44996))
         {
             return PlatformShared.EnvironmentType.Testing;
         }
 
-        if (c == StringTable.GetString(45003))
+        if (c == StringTable.Get(45003))
         {
             return PlatformShared.EnvironmentType.Staging;
         }
@@ -388,19 +399,19 @@ internal static class EnvironmentDetector
         switch (environmentType)
         {
             case PlatformShared.EnvironmentType.Development:
-                return StringTable.GetString(45009);
+                return StringTable.Get(45009);
 
             case PlatformShared.EnvironmentType.Testing:
-                return StringTable.GetString(44588);
+                return StringTable.Get(44588);
 
             case PlatformShared.EnvironmentType.Staging:
-                return StringTable.GetString(44554);
+                return StringTable.Get(44554);
 
             case PlatformShared.EnvironmentType.Productive:
             // Productive shares the default branch, so any enum value without its own case reports
             // the production name.
             default:
-                return StringTable.GetString(44653);
+                return StringTable.Get(44653);
         }
     }
 }
@@ -420,34 +431,52 @@ internal static class PortValidator
 /// </summary>
 internal static class ServerDefaults
 {
-    public static readonly string ApplicationDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + StringTable.GetString(44618);
+    public static string ApplicationDataPath => System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + StringTable.Get(44618);
+
+    /// <summary>
+    /// The folder of the program's configuration, users, logs and mail.
+    /// </summary>
+    public static string ServiceDirectory => ApplicationDataPath;
+
+    /// <summary>
+    /// The environment variables that set the environment type, the Let's Encrypt account (staging
+    /// when "test") and the renewal mode (renew on every check when "test").
+    /// </summary>
+    public const string EnvironmentName = "GATEWAY_ENVIRONMENT";
+    public const string CertificateModeKey = "GATEWAY_CERTIFICATE_MODE";
+    public const string EnvironmentModeKey = "GATEWAY_MODE";
 
     /// <summary>
     /// Default name for the certificate file if no domain was provided.
     /// </summary>
-    public static readonly string DefaultCertificateName = StringTable.GetString(44715);
+    public static string DefaultCertificateName => StringTable.Get(44715);
+
+    /// <summary>
+    /// The friendly name of a renewed certificate's PFX.
+    /// </summary>
+    public static string PfxExportPath => DefaultCertificateName;
 
     /// <summary>
     /// The name of the private key file.
     /// </summary>
-    public static readonly string PrivateKeyFileName = StringTable.GetString(44673);
+    public static string PrivateKeyFileName => StringTable.Get(44673);
 
-    public static readonly string CertificateStoragePath = StringTable.GetString(44781);
+    public static string CertificateStoragePath => StringTable.Get(44781);
 
     /// <summary>
     /// The name of the certificate file.
     /// </summary>
-    public static readonly string CertificateFileName = StringTable.GetString(44762);
+    public static string CertificateFileName => StringTable.Get(44762);
 
     /// <summary>
     /// The name of the configuration file for the log rotation.
     /// </summary>
-    public static readonly string LogRotateConfigFileName = StringTable.GetString(44296);
+    public static string LogRotateConfigFileName => StringTable.Get(44296);
 
     /// <summary>
     /// The name of the logrotate setup file.
     /// </summary>
-    public static readonly string LogRotateSetupFileName = StringTable.GetString(44353);
+    public static string LogRotateSetupFileName => StringTable.Get(44353);
 
     /// <summary>
     /// Default SMTP port the gateway will be using when no other value has been configured.

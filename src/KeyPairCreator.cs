@@ -11,7 +11,7 @@ internal sealed class KeyPairCreator : IKeyCipher
     public KeyPair CreateKeyPair(out byte[] key)
     {
         key = TokenGenerator
-            .MSGW_WIN_24_4_0_847_tydcehxclf(32);
+            .Generate(32);
 
         using (var rsa = System.Security.Cryptography.RSA.Create(2048))
         {
@@ -26,7 +26,7 @@ internal sealed class KeyPairCreator : IKeyCipher
             {
                 var serializedPrivate =
                     RsaKeySerializer
-                        .MSGW_WIN_24_4_0_847_ndwiwhtlgz(
+                        .Serialize(
                             privateParameters);
 
                 try
@@ -34,7 +34,7 @@ internal sealed class KeyPairCreator : IKeyCipher
                     keyPair
                             .EncryptedPublicAndPrivateKey =
                         AesCrypto
-                            .MSGW_WIN_24_4_0_847_teleiqvmof(
+                            .Encrypt(
                                 serializedPrivate,
                                 key);
 
@@ -42,7 +42,7 @@ internal sealed class KeyPairCreator : IKeyCipher
                     // account's key.
                     keyPair.PublicKey =
                         RsaKeySerializer
-                            .MSGW_WIN_24_4_0_847_ndwiwhtlgz(
+                            .Serialize(
                                 rsa
                                     .ExportParameters(false));
 
@@ -63,7 +63,7 @@ internal sealed class KeyPairCreator : IKeyCipher
                 // Wipes the exported private parameters even when serialization or encryption
                 // throws, so they never outlive the call.
                 RsaKeySerializer
-                    .MSGW_WIN_24_4_0_847_ndwiwhtlha(
+                    .Clear(
                         privateParameters);
             }
         }
@@ -81,7 +81,7 @@ internal sealed class KeyPairCreator : IKeyCipher
             new byte[0];
         
         if (!AesCrypto
-                .MSGW_WIN_24_4_0_847_teleiqvmog(
+                .TryDecrypt(
                     keyPair
                         .EncryptedPublicAndPrivateKey,
                     key,
@@ -96,7 +96,7 @@ internal sealed class KeyPairCreator : IKeyCipher
         {
             privateParameters =
                 RsaKeySerializer
-                    .MSGW_WIN_24_4_0_847_ndwiwhtlgy(
+                    .Deserialize(
                         decrypted);
         }
         catch
@@ -116,7 +116,7 @@ internal sealed class KeyPairCreator : IKeyCipher
         {
             var publicParameters =
                 RsaKeySerializer
-                    .MSGW_WIN_24_4_0_847_ndwiwhtlgy(
+                    .Deserialize(
                         keyPair.PublicKey);
 
             // Lengths are compared first so the byte loops below never index past the shorter
@@ -173,7 +173,7 @@ internal sealed class KeyPairCreator : IKeyCipher
         {
             // Runs on every path after parsing succeeded, including early returns and exceptions.
             RsaKeySerializer
-                .MSGW_WIN_24_4_0_847_ndwiwhtlha(
+                .Clear(
                     privateParameters);
         }
     }

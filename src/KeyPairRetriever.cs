@@ -23,14 +23,14 @@ internal sealed class KeyPairRetriever : IKeyPairRetriever
         // throws, not as the table messages below.
         var encryptedKey =
             accountDatabase
-                .MSGW_WIN_24_4_0_847_xitfneynta(
+                .GetUserMailbox(
                     accountId)
                 .KeyPair.EncryptedPublicAndPrivateKey;
         
         // A wrong key or damaged ciphertext fails here, separately from the parse failure further
         // down.
         if (!AesCrypto
-                .MSGW_WIN_24_4_0_847_teleiqvmog(
+                .TryDecrypt(
                     encryptedKey,
                     key,
                     out var decrypted))
@@ -43,7 +43,7 @@ internal sealed class KeyPairRetriever : IKeyPairRetriever
         {
             return
                 RsaKeySerializer
-                    .MSGW_WIN_24_4_0_847_ndwiwhtlgy(
+                    .Deserialize(
                         decrypted);
         }
         catch
@@ -67,7 +67,7 @@ internal sealed class KeyPairRetriever : IKeyPairRetriever
     {
         var keyPair =
             accountDatabase
-                .MSGW_WIN_24_4_0_847_xitfneynta(
+                .GetUserMailbox(
                     accountId)
                 .KeyPair;
 
@@ -75,7 +75,7 @@ internal sealed class KeyPairRetriever : IKeyPairRetriever
         {
             return
                 RsaKeySerializer
-                    .MSGW_WIN_24_4_0_847_ndwiwhtlgy(
+                    .Deserialize(
                         keyPair.PublicKey);
         }
         catch

@@ -17,7 +17,7 @@ internal static class MailParser {
     /// no body token follows, and body then stays None.
     /// </summary>
     public static bool TryParseBodyType(string ehlo, out BodyType body) {
-        switch (ehlo.IndexOf(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40280), System.StringComparison.InvariantCultureIgnoreCase)) {
+        switch (ehlo.IndexOf(StringTable.Get(40280), System.StringComparison.InvariantCultureIgnoreCase)) {
             case -1:
                 body = BodyType.None;
                 return false;
@@ -30,11 +30,11 @@ internal static class MailParser {
                     var item = items[x];
                     // Every token is checked, so if a body token repeats, the last one wins. An
                     // unrecognised value resets body to None.
-                    if (item.StartsWith(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40282))) {
-                        body = item[StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40282).Length..] switch {
-                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40352) => BodyType.SevenBit,
-                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40359) => BodyType.EightBitMime,
-                            var v when v == StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40366) => BodyType.BinaryMime,
+                    if (item.StartsWith(StringTable.Get(40282))) {
+                        body = item[StringTable.Get(40282).Length..] switch {
+                            var v when v == StringTable.Get(40352) => BodyType.SevenBit,
+                            var v when v == StringTable.Get(40359) => BodyType.EightBitMime,
+                            var v when v == StringTable.Get(40366) => BodyType.BinaryMime,
                             _ => BodyType.None,
                         };
                     }

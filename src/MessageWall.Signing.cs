@@ -51,8 +51,8 @@ public static class LocalizationExport {
 		);
 		// Read a list of all localized strings.
 		var properties = typeof(Localization).GetProperties().Where(p => p.PropertyType == typeof(string)).ToArray();
-		var baseDir = fileSystem.Combine(env.ContentRootPath, StringTable.Get(35047));
-		var defaultFile = fileSystem.Combine(baseDir, StringTable.Get(35055));
+		var baseDir = fileSystem.CombinePath(env.ContentRootPath, StringTable.Get(35047));
+		var defaultFile = fileSystem.CombinePath(baseDir, StringTable.Get(35055));
 		// The default file is checked once before the loop, so a missing default fails the build
 		// before any locale is processed, never partway through.
 		if (!fileSystem.FileExists(defaultFile)) {
@@ -91,7 +91,7 @@ public static class LocalizationExport {
 				Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(resources))
 			);
 			// Generate localized core file.
-			var coreFile = fileSystem.Combine(
+			var coreFile = fileSystem.CombinePath(
 				baseDir,
 				StringTable.Get(36779) + localeName + StringTable.Get(36786)
 			);
@@ -101,7 +101,7 @@ public static class LocalizationExport {
 				// File doesn't exist. Fall back to the default file.
 				coreFile = defaultFile;
 			}
-			var content = fileSystem.ReadAllText(coreFile);
+			var content = fileSystem.ReadTextFile(coreFile);
 			result.Add(
 				StringTable.Get(36793) + localeName + StringTable.Get(36689),
 				Encoding.UTF8.GetBytes(BuildCoreFile(content))

@@ -17,7 +17,7 @@ sealed class PortsProvider : ConfigurationService {
   /// </summary>
   public DomainPorts GetPorts() {
     PortSettings2 smtpResult = null;
-    PortSettings SmtpPorts = this.database.GetPorts(StringTable.Get(44490));
+    PortSettings SmtpPorts = this.database.GetPortConfigurationValue(StringTable.Get(44490));
     if (SmtpPorts != null) {
       smtpResult = new PortSettings2() {
         ImplicitTLS = SmtpPorts.ImplicitTLS,
@@ -26,7 +26,7 @@ sealed class PortsProvider : ConfigurationService {
       };
     }
     PortSettings2 pop3Result = null;
-    PortSettings pop3Settings = this.database.GetPorts(StringTable.Get(44497));
+    PortSettings pop3Settings = this.database.GetPortConfigurationValue(StringTable.Get(44497));
     if (pop3Settings != null) {
       // Unencrypted is never copied for POP3, so it stays null and is not serialized.
       pop3Result = new PortSettings2() {

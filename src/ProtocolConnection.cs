@@ -20,9 +20,9 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
 
     private readonly Encoding _encoding;
 
-    private readonly LogSource _logSource;
+    private readonly AcmeLogger _logSource;
 
-    private readonly CertificateSource _certificateSource;
+    private readonly AccountDatabase _certificateSource;
 
     private readonly Func<bool> _isCancelled;
 
@@ -40,7 +40,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
 
     private bool _isSecured;
 
-    public ProtocolConnection(TcpClient client, LogSource logSource, CertificateSource certificateSource, Func<bool> isCancelled)
+    public ProtocolConnection(TcpClient client, AcmeLogger logSource, AccountDatabase certificateSource, Func<bool> isCancelled)
     {
         if (client == null)
         {
@@ -54,7 +54,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
         _logSource = logSource;
         _certificateSource = certificateSource;
         _isCancelled = isCancelled;
-        _encoding = EncodingProvider.GetEncoding();
+        _encoding = EncodingFactory.CreateWindows1252();
         _client = client;
         // Nagle is turned off so short protocol lines go out right away instead of waiting to be
         // coalesced.
@@ -62,7 +62,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
         _stream = _client.GetStream();
     }
 
-    public static ProtocolConnection Connect(string host, int port, LogSource logSource, CertificateSource certificateSource, Func<bool> isCancelled)
+    public static ProtocolConnection Connect(string host, int port, AcmeLogger logSource, AccountDatabase certificateSource, Func<bool> isCancelled)
     {
         if (string.IsNullOrEmpty(host))
         {
@@ -98,7 +98,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
         }
         catch (Exception ex)
         {
-            Log.Error(_logSource, StringTable.Get(2353), ex);
+            LoggerExtensions.LogException(_logSource, StringTable.Get(2353), ex);
 
             _reader = null;
             _stream = null;
@@ -124,16 +124,25 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
         string line = reader.ReadLine();
         if (TraceTraffic)
         {
-            Log.Debug(_logSource, StringTable.Get(2395) + line);
+            LoggerExtensions.LogDebug(_logSource, StringTable.Get(2395) + line);
         }
         return line;
+    }
+
+    /// <summary>
+    /// Reads a block of bytes through the same reader as ReadLine, such as a BDAT chunk.
+    /// </summary>
+    public byte[] ReadBytes(int count)
+    {
+        var reader = _reader ?? (_reader = new LineReader(new CancellableStream(_stream, _isCancelled), _encoding));
+        return reader.ReadBytes(count);
     }
 
     private void WriteRaw(string text)
     {
         if (TraceTraffic)
         {
-            Log.Debug(_logSource, StringTable.Get(2384) + text);
+            LoggerExtensions.LogDebug(_logSource, StringTable.Get(2384) + text);
         }
 
         var bytes = _encoding.GetBytes(text);
@@ -144,7 +153,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
     {
         if (TraceTraffic)
         {
-            Log.Debug(_logSource, StringTable.Get(2408) + line);
+            LoggerExtensions.LogDebug(_logSource, StringTable.Get(2408) + line);
         }
 
         // The line terminator is appended here, so callers pass lines without it.
@@ -156,7 +165,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
     {
         if (TraceTraffic)
         {
-            Log.Debug(_logSource, StringTable.Get(2428) + line);
+            LoggerExtensions.LogDebug(_logSource, StringTable.Get(2428) + line);
         }
 
         if (_buffer == null)
@@ -179,7 +188,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
     {
         if (TraceTraffic)
         {
-            Log.Debug(_logSource, StringTable.Get(2696));
+            LoggerExtensions.LogDebug(_logSource, StringTable.Get(2696));
         }
 
         if (_buffer != null && _buffer.Length > 0)
@@ -193,7 +202,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
 
     public void StartTlsClient()
     {
-        Log.Info(_logSource, StringTable.Get(2713));
+        LoggerExtensions.LogInformation(_logSource, StringTable.Get(2713));
 
         // Data the old reader buffered from the plain stream is discarded here, so the peer must
         // not send anything past the upgrade command before the handshake.
@@ -217,7 +226,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
 
     private void StartTlsServer(X509Certificate certificate)
     {
-        Log.Info(_logSource, StringTable.Get(2742), LogField.Create(StringTable.Get(2771), certificate.Subject), LogField.Create(StringTable.Get(2815), certificate.GetExpirationDateString()), LogField.Create(StringTable.Get(2563), certificate.GetCertHashString()), LogField.Create(StringTable.Get(2597), certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256)));
+        LoggerExtensions.LogInformation(_logSource, StringTable.Get(2742), PairFactory.Create(StringTable.Get(2771), certificate.Subject), PairFactory.Create(StringTable.Get(2815), certificate.GetExpirationDateString()), PairFactory.Create(StringTable.Get(2563), certificate.GetCertHashString()), PairFactory.Create(StringTable.Get(2597), certificate.GetCertHashString(System.Security.Cryptography.HashAlgorithmName.SHA256)));
 
         // Same ordering as the client upgrade: buffered plaintext is dropped before wrapping the
         // stream.

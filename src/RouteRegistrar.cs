@@ -31,10 +31,10 @@ internal sealed class RouteRegistrar
 
         foreach (var option in details)
         {
-            console.WriteLine((option.Key + ":").PadRight(maxLengthOfKey) + option.Value);
+            console.WriteValueLine((option.Key + ":").PadRight(maxLengthOfKey) + option.Value);
         }
 
-        console.WriteLine();
+        console.WriteEmptyLine();
     }
 
     private static void GetDisplayInformation(PlatformShared.LogLevel logLevel, out ConsoleColor displayColor, out string displayType)
@@ -81,15 +81,15 @@ internal sealed class RouteRegistrar
         {
             // The colour is saved and restored in finally so a failing write never leaves the
             // console in the entry's colour.
-            ConsoleColor originalForegroundConsoleColor = m_Console.ForegroundColor;
+            ConsoleColor originalForegroundConsoleColor = m_Console.TextColor;
             try
             {
-                m_Console.ForegroundColor = foregroundColor;
-                m_Console.DisplayWriteLine(message);
+                m_Console.TextColor = foregroundColor;
+                m_Console.WriteValue(message);
             }
             finally
             {
-                m_Console.ForegroundColor = originalForegroundConsoleColor;
+                m_Console.TextColor = originalForegroundConsoleColor;
             }
         }
     }
@@ -102,7 +102,7 @@ internal sealed class RouteRegistrar
     {
         // Entries below the configured minimum level are dropped before any formatting work is
         // done.
-        if (m_Configuration.MinimumLogLevel > traceType)
+        if (database.MinimumLogLevel > traceType)
             return;
 
         GetDisplayInformation(traceType, out ConsoleColor displayColor, out string displayType);

@@ -96,7 +96,7 @@ internal abstract class ServerConfigBase<TContext>
 
         // Calls the abstract ProtocolName from the constructor, so a derived override must not
         // depend on its own fields, which are not yet assigned at this point.
-        PortSettings settings = directory.MSGW_WIN_24_4_0_847_xitfneynsw(ProtocolName);
+        PortSettings settings = directory.GetPortConfigurationValue(ProtocolName);
 
         // With no stored settings every port takes its protocol default, and UnencryptedPort stays
         // 0 when there is no unencrypted default.
@@ -153,6 +153,16 @@ internal abstract class ServerConfigBase<TContext>
 
 
     /// <summary>
+    /// Whether a connection on this port starts with TLS at once.
+    /// </summary>
+    internal bool IsImplicitTlsPort(int port) => ToDefaultPort(port) == DefaultImplicitTlsPort;
+
+    /// <summary>
+    /// Whether a connection on this port must be secured before it may authenticate.
+    /// </summary>
+    internal bool RequiresTls(int port) => !SupportsUnencrypted || ToDefaultPort(port) != DefaultUnencryptedPort.Value;
+
+    /// <summary>
     /// Yields two ports, or three when unencrypted is supported. The result is lazy, so it is
     /// evaluated again on each enumeration.
     /// </summary>
@@ -167,7 +177,7 @@ internal abstract class ServerConfigBase<TContext>
     /// <summary>
     /// Zwraca informację, że serwis TCP/IP otworzył połączenie w tym porcie.
     /// </summary>
-    public void ProcessRequest(RequestContext request)
+    public void ProcessRequest(IProtocolConnection request)
     {
         if (request == null)
             throw new ArgumentNullException(nameof(request));
@@ -198,5 +208,5 @@ internal abstract class ServerConfigBase<TContext>
     }
 
     internal abstract GatewayClientBase<TContext> CreateSession(
-        RequestContext request);
+        IProtocolConnection request);
 }

@@ -51,13 +51,13 @@ public class Startup
 
         // Listeners are stopped before draining begins so no new work is queued while the counts
         // are being polled.
-        foreach (var listener in WebHostLauncher.RunningHosts)
+        foreach (var listener in WebHostLauncher.Hosts)
         {
-            hostLog.LogInfo("Terminating server [{Value}]", PairFactory.Create("Value", listener.Name));
-            listener.Stop();
+            hostLog.LogInformation("Terminating server [{Value}]", PairFactory.Create("Value", listener.ProtocolName));
+            listener.MarkDisposed();
         }
 
-        DrainingRequestFilter.BeginDraining();
+        DrainingRequestFilter.StartDraining();
 
         var totalWaiting = 0;
         // The first pass skips the sleep and logging because totalWaiting starts at 0, so an idle
@@ -71,11 +71,11 @@ public class Startup
                 Thread.Sleep(250);
             }
             // Recomputed after the sleep so the loop condition always uses fresh counts.
-            totalWaiting = WebHostLauncher.RunningHosts.Sum(l => l.PendingCount);
+            totalWaiting = WebHostLauncher.Hosts.Sum(l => l.ActiveRequests);
         }
         while (totalWaiting > 0 || DrainingRequestFilter.ActiveRequestCount > 0);
 
-        hostLog.LogInfo("Server has shut down");
+        hostLog.LogInformation("Server has shut down");
     }
 
     public void Configure(IApplicationBuilder app, IWebHostEnvironment env, IHostApplicationLifetime lifetime, DeviceInfo deviceInfo, IFileSystem fileSystem)
@@ -110,7 +110,7 @@ public class Startup
         app.UseFileServer(new FileServerOptions
         {
             RequestPath = "/MSG_Gateway/report",
-            FileProvider = new ResourceFileProvider(LocalizationExport.Export(env, deviceInfo, fileSystem)),
+            FileProvider = new ResourceFileProvider(LocalizationExport.BuildResources(env, deviceInfo, fileSystem)),
             StaticFileOptions = {
                 OnPrepareResponse = staticFileOption.OnPrepareResponse
             }

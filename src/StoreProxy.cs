@@ -5,10 +5,10 @@ internal sealed class StoreProxy(ConnectionOptions secretStore) : IMailboxMainte
 	private readonly ConnectionOptions options = secretStore ?? throw new System.ArgumentNullException(StringTable.Get(44050));
 
 	public void SetOptionValue(string key, bool value) {
-		options.SetOption(key, value);
+		options.Delete(key, value);
 	}
 
 	public int GetOptionValue(string key) {
-		return options.GetOption(key);
+		return options.Count(key);
 	}
 }

@@ -24,10 +24,10 @@ internal abstract class LoggerBase : AcmeLogger {
     /// </summary>
     protected KeyValuePair<string, string>[] BuildDetails() => [
         PairFactory.Create(StringTable.Get(43039), LoggerClassName),
-        PairFactory.Create(StringTable.Get(43115), database.Kind.ToString()),
-        PairFactory.Create(StringTable.Get(43125), device.Identifier.ToString()),
-        PairFactory.Create(StringTable.Get(43073), EnvironmentInfo.OsDescription),
-        PairFactory.Create(StringTable.Get(43084), EnvironmentInfo.OsArchitecture),
+        PairFactory.Create(StringTable.Get(43115), database.MinimumLogLevel.ToString()),
+        PairFactory.Create(StringTable.Get(43125), device.Type.ToString()),
+        PairFactory.Create(StringTable.Get(43073), EnvironmentInfo.OSDescription),
+        PairFactory.Create(StringTable.Get(43084), EnvironmentInfo.OSArchitecture),
         PairFactory.Create(StringTable.Get(43100), EnvironmentInfo.ProcessArchitecture),
         PairFactory.Create(StringTable.Get(43182), EnvironmentInfo.FrameworkDescription),
         PairFactory.Create(StringTable.Get(43137), EnvironmentInfo.ProcessId),
@@ -43,7 +43,7 @@ internal abstract class LoggerBase : AcmeLogger {
         PairFactory.Create(StringTable.Get(44898), EnvironmentInfo.Uptime)
     ];
 
-    protected string Channel => clock.ChannelName.ToString();
+    protected string Channel => clock.CurrentThreadId.ToString();
 
     /// <summary>
     /// The invariant culture keeps the timestamp text the same whatever culture the host process
@@ -76,12 +76,12 @@ internal abstract class LoggerBase : AcmeLogger {
     /// Stamps the entry with the clock's current time and forwards to the abstract overload.
     /// Subclasses only implement the timestamped form.
     /// </summary>
-    public void WriteEntry(
+    public void Log(
         PlatformShared.LogLevel level,
         string message,
         params KeyValuePair<string, string>[] details) {
         WriteEntry(
-            clock.Now,
+            clock.LocalNow,
             level,
             message,
             details);

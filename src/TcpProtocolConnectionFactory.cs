@@ -6,7 +6,7 @@ internal sealed class TcpProtocolConnectionFactory : IProtocolConnectionFactory
     /// Checks the same arguments as ProtocolConnection.Connect so a bad argument fails before any
     /// socket is opened; the port is passed on without checking.
     /// </summary>
-    public IProtocolConnection CreateConnection(string host, int port, LogSource logSource, CertificateSource certificateSource, Func<bool> isCancelled)
+    public IProtocolConnection CreateConnection(string host, int port, AcmeLogger logSource, AccountDatabase certificateSource, Func<bool> isCancelled)
     {
         if (string.IsNullOrEmpty(host))
         {

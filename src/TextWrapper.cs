@@ -1,5 +1,5 @@
 internal static class TextWrapper {
-    private static readonly System.Globalization.CultureInfo MSGW_WIN_24_4_0_847_srrayhxnfm = new(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40242));
+    private static readonly System.Globalization.CultureInfo MSGW_WIN_24_4_0_847_srrayhxnfm = new(StringTable.Get(40242));
     /// <summary>
     /// Words are split on single spaces only, so runs of spaces give empty words that are kept as
     /// they are.
@@ -12,16 +12,16 @@ internal static class TextWrapper {
         for (; i < j.Length; ++i) {
             // Only from the second word on: the first word always lands on the first line, even
             // when it is longer than chunkSize. Words are never broken.
-            if (i > 0 && ret.Length + StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40248).Length + j[i].Length > chunkSize) {
+            if (i > 0 && ret.Length + StringTable.Get(40248).Length + j[i].Length > chunkSize) {
                 yield return ret.ToString();
                 ret.Clear();
                 // Each continuation line starts with the separator, and del stops a second one
                 // being added before the word.
-                ret.Append(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40248));
+                ret.Append(StringTable.Get(40248));
                 del = true;
             }
             if (!del) {
-                ret.Append(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40248));
+                ret.Append(StringTable.Get(40248));
             }
             ret.Append(j[i]);
             del = false;
@@ -32,6 +32,6 @@ internal static class TextWrapper {
         }
     }
     public static string FormatDate(System.DateTimeOffset dt) {
-        return dt.ToString(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40661), MSGW_WIN_24_4_0_847_srrayhxnfm) + dt.ToString(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40239), MSGW_WIN_24_4_0_847_srrayhxnfm).Replace(StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40240), "");
+        return dt.ToString(StringTable.Get(40661), MSGW_WIN_24_4_0_847_srrayhxnfm) + dt.ToString(StringTable.Get(40239), MSGW_WIN_24_4_0_847_srrayhxnfm).Replace(StringTable.Get(40240), "");
     }
 }

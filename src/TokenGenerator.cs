@@ -2,7 +2,7 @@ using System.Linq;
 
 internal static class TokenGenerator {
     private static readonly int DefaultLength = 16;
-    private static readonly byte[] TokenAlphabet = StringTable.MSGW_WIN_24_4_0_847_fkrxqmpuno(40250)
+    private static readonly byte[] TokenAlphabet = StringTable.Get(40250)
         .Select(c => (byte)c)
         .ToArray();
     /// <summary>

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore;
 using Microsoft.Extensions.Hosting;
+using Cloud.Server;
 
 public static class WebHostLauncher
 	{
@@ -38,7 +39,7 @@ public static class WebHostLauncher
 
 		AccountDatabase settings = Provider.GetService<AccountDatabase>();
 		AcmeLogger logger = Provider.GetService<AcmeLogger>();
-		LoggerExtensions.LogInfo(logger, StringTable.Get(35606), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35692), settings.ConfigStoreKey), PairFactory.Create(StringTable.Get(35704), settings.SettingsKey)});
+		LoggerExtensions.LogInformation(logger, StringTable.Get(35606), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35692), settings.ConfigStoreKey), PairFactory.Create(StringTable.Get(35704), settings.SettingsKey)});
 		LoggerExtensions.LogDebug(logger, StringTable.Get(35659), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35674), settings.UsersStoreKey)});
 
 		if(WebHostLauncher.TestArgsAndExit(args, settings)) 
@@ -50,8 +51,8 @@ public static class WebHostLauncher
 
 		try 
 			{
-			certificate = settings.LoadCertificate();
-			LoggerExtensions.LogInfo(logger, StringTable.Get(35745), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35765), certificate.Subject), PairFactory.Create(StringTable.Get(35773), certificate.Thumbprint), PairFactory.Create(StringTable.Get(35718), certificate.NotBefore.ToString()), PairFactory.Create(StringTable.Get(35731), certificate.NotAfter.ToString()), PairFactory.Create(StringTable.Get(35738), certificate.Issuer)});
+			certificate = settings.GetCertificate();
+			LoggerExtensions.LogInformation(logger, StringTable.Get(35745), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35765), certificate.Subject), PairFactory.Create(StringTable.Get(35773), certificate.Thumbprint), PairFactory.Create(StringTable.Get(35718), certificate.NotBefore.ToString()), PairFactory.Create(StringTable.Get(35731), certificate.NotAfter.ToString()), PairFactory.Create(StringTable.Get(35738), certificate.Issuer)});
 			} 
 		catch 
 			{
@@ -79,14 +80,14 @@ public static class WebHostLauncher
 			// Runs after the listeners start, so their challenge responses can answer the
 			// authority during renewal; the callback only swaps the certificate that the HTTPS
 			// selector returns.
-			Provider.GetService<CertificateLoader>().OnCertificateRenewed(renewed =>
+			Provider.GetService<CertificateLoader>().Start(renewed =>
 			{
 				certificate = renewed;
 			});
 			}
 
-		LoggerExtensions.LogInfo(logger, StringTable.Get(35836), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35795), IPAddress.Any.ToString()), PairFactory.Create(StringTable.Get(35803), StringTable.Get(35362)), PairFactory.CreateFromInt(StringTable.Get(35368), settings.ListenPort)});
-		LoggerExtensions.LogInfo(logger, StringTable.Get(35836), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35795), IPAddress.IPv6Any.ToString()), PairFactory.Create(StringTable.Get(35803), StringTable.Get(35362)), PairFactory.CreateFromInt(StringTable.Get(35368), settings.ListenPort)});
+		LoggerExtensions.LogInformation(logger, StringTable.Get(35836), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35795), IPAddress.Any.ToString()), PairFactory.Create(StringTable.Get(35803), StringTable.Get(35362)), PairFactory.CreateFromInt(StringTable.Get(35368), settings.ListenPort)});
+		LoggerExtensions.LogInformation(logger, StringTable.Get(35836), new KeyValuePair<string,string>[]{PairFactory.Create(StringTable.Get(35795), IPAddress.IPv6Any.ToString()), PairFactory.Create(StringTable.Get(35803), StringTable.Get(35362)), PairFactory.CreateFromInt(StringTable.Get(35368), settings.ListenPort)});
 
 		string contentRoot;
 
@@ -160,7 +161,7 @@ public static class WebHostLauncher
 
 		context.RegisterInstance<AppPathsBase>(paths);
 
-		var environment = new EnvironmentSettings(EnvironmentDetector.Resolve(EnvironmentDetector.Instance, ServerDefaults.EnvironmentName));
+		var environment = new EnvironmentSettings(EnvironmentDetector.DetectEnvironment(EnvironmentDetector.Instance, ServerDefaults.EnvironmentName));
 		context.RegisterInstance<DeviceInfo>(environment);
 
 		var fileSystem = new FileSystemService();
@@ -193,8 +194,8 @@ public static class WebHostLauncher
 		var hooks = new ApplicationHooks(database, fileSystem, paths, clock, environment);
 		var logger = new EventLogger(database, clock);
 
-		logger.Attach(routes);
-		logger.Attach(hooks);
+		logger.AddSink(routes);
+		logger.AddSink(hooks);
 		context.RegisterInstance<AcmeLogger>(logger);
 		context.RegisterSingleton<IKeyPairRetriever, KeyPairRetriever>();
 		context.RegisterSingleton<IStreamCipher, HybridStreamCipher>();
@@ -235,23 +236,23 @@ public static class WebHostLauncher
 
         byte[] data;
 
-        var record = database.FindAccount(StringTable.Get(35413));
+        var record = database.GetMSAUser(StringTable.Get(35413));
 
         if (record != null)
             {
-            data = record.GetData();
+            data = record.GeneratePasswordHash();
             }
         else
             {
             Console.WriteLine(StringTable.Get(35419));
             // When no account is found it is created, and CreateAccount returns its data through
             // the out parameter, so data is set on both branches.
-            record = database.CreateAccount(StringTable.Get(35413), out data);
+            record = database.CreateSystemUser(StringTable.Get(35413), out data);
             }
 
         try 
             {
-            database.Save();
+            database.SaveAll();
             Console.WriteLine(StringTable.Get(35504) + System.Text.Encoding.UTF8.GetString(data));
             Console.WriteLine();
             Console.WriteLine(StringTable.Get(35435));

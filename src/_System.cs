@@ -74,6 +74,11 @@ internal sealed class AppDataPaths : AppPathsBase
 	public string ConfigFolder => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\Backup";
 	public string CacheFolder => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\Tmp";
 	public string TempFolder => Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\Installer";
+	public string SettingsPath => Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+	public string ConfigPath => Path.Combine(AppDataRoot, "config.json");
+	public string UsersPath => Path.Combine(AppDataRoot, "users.json");
+	public string LogDirectory => Path.Combine(AppDataRoot, "logs");
+	public string DataDirectory => Path.Combine(AppDataRoot, "data");
 }
 
 internal static class AesCrypto
@@ -315,6 +320,17 @@ internal static class EnvironmentInfo
 	public static readonly string MachineName;
 	public static readonly string UserName;
 	public static readonly string UserDomainName;
+	public static readonly string ProcessId;
+	public static readonly string ProcessName;
+	public static readonly string ProcessorCount;
+	public static readonly string SystemPageSize;
+	public static readonly string StartTime;
+	public static readonly string AppName;
+	public static readonly string AppVersion;
+	public static readonly string AppBuild;
+	private static readonly DateTime StartedAt;
+	public static string CurrentDirectory => Environment.CurrentDirectory;
+	public static string Uptime => (DateTime.Now - StartedAt).ToString();
 
 	static EnvironmentInfo()
 	{
@@ -338,6 +354,18 @@ internal static class EnvironmentInfo
 		MachineName = Environment.MachineName;
 		UserName = Environment.UserName;
 		UserDomainName = Environment.UserDomainName;
+		using (var process = System.Diagnostics.Process.GetCurrentProcess())
+		{
+			ProcessId = process.Id.ToString();
+			ProcessName = process.ProcessName;
+			StartedAt = process.StartTime;
+		}
+		ProcessorCount = Environment.ProcessorCount.ToString();
+		SystemPageSize = Environment.SystemPageSize.ToString();
+		StartTime = StartedAt.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+		AppName = EntryAssemblyName.Name;
+		AppVersion = ProductVersion;
+		AppBuild = AssemblyVersion;
 	}
 }
 

@@ -21,9 +21,9 @@ sealed class EventLogger(AccountDatabase database, ClockBase clock) : AcmeLogger
     public void Log(LogLevel level, string message, params System.Collections.Generic.KeyValuePair<string, string>[] properties)
     {
         // A message at exactly the minimum level still passes.
-        if(_database.MinimumLevel > level) return;
+        if(_database.MinimumLogLevel > level) return;
         // Read the clock once so every sink records the same timestamp.
-        var timestamp = _clock.Now;
+        var timestamp = _clock.LocalNow;
         foreach(var logger in _loggers) logger.WriteEntry(timestamp, level, message, properties);
     }
 

@@ -22,7 +22,7 @@ namespace Host.Controllers
             LoggerExtensions.LogInformation(Logger, "Configuration | Retrieving application configuration", BuildAuditEntries());
             // The configuration object converts implicitly into the action result and is returned
             // as it is.
-            return configurationService.GetConfiguration();
+            return configurationService.GetPorts();
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Host.Controllers
         {
             LoggerExtensions.LogDebug(Logger, "Mailboxes", BuildAuditEntries());
 
-            return new ActionResult<IEnumerable<Entity>>(_model.GetFiltered(filter));
+            return new ActionResult<IEnumerable<Entity>>(_model.Search(filter));
         }
 
         [HttpGet("{id}")]
@@ -58,7 +58,7 @@ namespace Host.Controllers
         [HttpPost()]
         public ActionResult<EntityCredentials> Post([FromBody] EntityBase mailbox)
         {
-            var item = _model.Add(mailbox);
+            var item = _model.Create(mailbox);
 
             // Only a created mailbox is audited; a null result is returned to the caller without
             // an audit entry.
@@ -83,10 +83,10 @@ namespace Host.Controllers
 
             // A mailbox that still holds mail in the maintenance service is also refused, with the
             // same suspended message as the status check.
-            if (_deleterModel.Count(mailbox.ID)>0)
+            if (_deleterModel.GetOptionValue(mailbox.ID)>0)
                 return Conflict("Mailbox is suspended");
 
-            var result = _model.Reset(mailbox.ID);
+            var result = _model.GetPassword(mailbox.ID);
 
             LoggerExtensions.LogAudit(Logger, "Mailbox", BuildAuditEntries(PairFactory.Create("ID", mailbox.ID)));
 
@@ -122,12 +122,12 @@ namespace Host.Controllers
                 return Conflict("Mailbox is not suspended");
             // A null body leaves Force null, so this check is skipped and deletion goes ahead even
             // when mail remains; only an explicit false enforces the empty-mailbox rule.
-            if (deleteModel?.Force == false && _deleterModel.Count(mailbox.ID) > 0)
+            if (deleteModel?.Force == false && _deleterModel.GetOptionValue(mailbox.ID) > 0)
                 return Conflict("Mailbox is not suspended");
 
             // The mailbox is marked deleted before the background removal starts, so the request
             // does not wait on the removal.
-            _model.MarkDeleted(mailbox.ID);
+            _model.Delete(mailbox.ID);
 
             LoggerExtensions.LogDebug(Logger, "Mailbox", BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
             LoggerExtensions.LogDebug(Logger, "Delete Mailbox started", BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
@@ -138,14 +138,14 @@ namespace Host.Controllers
                 try
                 {
                     // A missing body or missing Force value is passed on as false.
-                    _deleterModel.Delete(mailbox.ID, deleteModel?.Force ?? false);
+                    _deleterModel.SetOptionValue(mailbox.ID, deleteModel?.Force ?? false);
                     LoggerExtensions.LogDebug(Logger, "Mailbox", BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
                 }
                 catch (Exception ex)
                 {
                     // Any exception from the background removal is only logged, since no request
                     // is left to report it to.
-                    LoggerExtensions.LogError(Logger, "Error when delete mailbox", ex, BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
+                    LoggerExtensions.LogException(Logger, "Error when delete mailbox", ex, BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
                 }
 
             });
@@ -170,7 +170,7 @@ namespace Host.Controllers
 
             // The mail count comes from the maintenance service, keyed by the stored ID rather
             // than the route value.
-            res.MailCount = _deleterModel.Count(item.ID);
+            res.MailCount = _deleterModel.GetOptionValue(item.ID);
 
             LoggerExtensions.LogDebug(Logger, "Count mail", BuildAuditEntries(PairFactory.Create("Mailbox", item.ID)));
             return res;

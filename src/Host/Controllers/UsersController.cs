@@ -30,7 +30,7 @@ namespace Host.Controllers
         {
             LoggerExtensions.LogDebug(Logger, "Users", BuildAuditEntries());
 
-            return new ActionResult<IEnumerable<IdNamePair>>(_model.GetAll());
+            return new ActionResult<IEnumerable<IdNamePair>>(_model.GetAllSummaries());
         }
 
        
@@ -42,11 +42,11 @@ namespace Host.Controllers
         [HttpPost("{id}/password")]
         public ActionResult<PasswordInfo> PostPassword(string id)
         {
-            var user = _model.Get(id);
+            var user = _model.FindSummary(id);
             if (user == null)
                 return NotFound("User not found");
             // The reset uses the stored ID rather than the route value.
-            var result = _model.ResetPassword(user.ID);
+            var result = _model.GetPassword(user.ID);
 
             // The audit entry is written after the reset and records the user ID only, never the
             // returned password information.

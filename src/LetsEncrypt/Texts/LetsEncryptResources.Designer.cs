@@ -45,67 +45,67 @@ namespace LetsEncrypt.Texts {
         
         public static string ResourceText01 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43631), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43631), resourceCulture);
             }
         }
         
         public static string ResourceText02 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43592), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43592), resourceCulture);
             }
         }
         
         public static string ResourceText03 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43685), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43685), resourceCulture);
             }
         }
         
         public static string ResourceText04 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43707), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43707), resourceCulture);
             }
         }
         
         public static string ResourceText05 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43670), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43670), resourceCulture);
             }
         }
         
         public static string ResourceText06 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43765), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43765), resourceCulture);
             }
         }
         
         public static string ResourceText07 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43731), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43731), resourceCulture);
             }
         }
         
         public static string ResourceText08 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43301), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43301), resourceCulture);
             }
         }
         
         public static string ResourceText09 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43268), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43268), resourceCulture);
             }
         }
         
         public static string ResourceText10 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43295), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43295), resourceCulture);
             }
         }
         
         public static string ResourceText11 {
             get {
-                return ResourceManager.GetString(StringDecoder.Decode(43387), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(43387), resourceCulture);
             }
         }
     }

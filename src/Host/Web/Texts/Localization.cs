@@ -21,7 +21,7 @@ namespace Host.Web.Texts
             {
                 if ((resourceMan == null))
                 {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.GetString(35882), typeof(Localization).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager(StringTable.Get(35882), typeof(Localization).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
@@ -45,7 +45,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35846), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35846), resourceCulture);
             }
         }
 
@@ -53,7 +53,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35852), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35852), resourceCulture);
             }
         }
 
@@ -61,7 +61,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35861), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35861), resourceCulture);
             }
         }
 
@@ -69,7 +69,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35939), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35939), resourceCulture);
             }
         }
 
@@ -77,7 +77,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35953), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35953), resourceCulture);
             }
         }
 
@@ -85,7 +85,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35961), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35961), resourceCulture);
             }
         }
 
@@ -93,7 +93,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35909), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35909), resourceCulture);
             }
         }
 
@@ -101,7 +101,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35912), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35912), resourceCulture);
             }
         }
 
@@ -109,7 +109,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(36004), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(36004), resourceCulture);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35968), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35968), resourceCulture);
             }
         }
 
@@ -125,7 +125,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35982), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35982), resourceCulture);
             }
         }
 
@@ -133,7 +133,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(35994), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(35994), resourceCulture);
             }
         }
 
@@ -141,7 +141,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(36071), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(36071), resourceCulture);
             }
         }
 
@@ -149,7 +149,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(36033), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(36033), resourceCulture);
             }
         }
 
@@ -157,7 +157,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(36057), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(36057), resourceCulture);
             }
         }
 
@@ -165,7 +165,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33577), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33577), resourceCulture);
             }
         }
 
@@ -173,7 +173,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33546), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33546), resourceCulture);
             }
         }
 
@@ -181,7 +181,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33636), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33636), resourceCulture);
             }
         }
 
@@ -189,7 +189,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33660), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33660), resourceCulture);
             }
         }
 
@@ -197,7 +197,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33619), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33619), resourceCulture);
             }
         }
 
@@ -205,7 +205,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33700), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33700), resourceCulture);
             }
         }
 
@@ -213,7 +213,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33721), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33721), resourceCulture);
             }
         }
 
@@ -221,7 +221,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33681), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33681), resourceCulture);
             }
         }
 
@@ -229,7 +229,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33760), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33760), resourceCulture);
             }
         }
 
@@ -237,7 +237,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33770), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33770), resourceCulture);
             }
         }
 
@@ -245,7 +245,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33732), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33732), resourceCulture);
             }
         }
 
@@ -253,7 +253,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33742), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33742), resourceCulture);
             }
         }
 
@@ -261,7 +261,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33759), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33759), resourceCulture);
             }
         }
 
@@ -269,7 +269,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33326), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33326), resourceCulture);
             }
         }
 
@@ -277,7 +277,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33288), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33288), resourceCulture);
             }
         }
 
@@ -285,7 +285,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33382), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33382), resourceCulture);
             }
         }
 
@@ -293,7 +293,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33394), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33394), resourceCulture);
             }
         }
 
@@ -301,7 +301,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33349), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33349), resourceCulture);
             }
         }
 
@@ -309,7 +309,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33365), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33365), resourceCulture);
             }
         }
 
@@ -317,7 +317,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33448), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33448), resourceCulture);
             }
         }
 
@@ -325,7 +325,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33462), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33462), resourceCulture);
             }
         }
 
@@ -333,7 +333,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33419), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33419), resourceCulture);
             }
         }
 
@@ -341,7 +341,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33420), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33420), resourceCulture);
             }
         }
 
@@ -349,7 +349,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33425), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33425), resourceCulture);
             }
         }
 
@@ -357,7 +357,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33439), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33439), resourceCulture);
             }
         }
 
@@ -365,7 +365,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33522), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33522), resourceCulture);
             }
         }
 
@@ -373,7 +373,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33495), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33495), resourceCulture);
             }
         }
 
@@ -381,7 +381,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33073), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33073), resourceCulture);
             }
         }
 
@@ -389,7 +389,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33033), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33033), resourceCulture);
             }
         }
 
@@ -397,7 +397,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33052), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33052), resourceCulture);
             }
         }
 
@@ -405,7 +405,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33144), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33144), resourceCulture);
             }
         }
 
@@ -413,7 +413,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33101), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33101), resourceCulture);
             }
         }
 
@@ -421,7 +421,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33111), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33111), resourceCulture);
             }
         }
 
@@ -429,7 +429,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33190), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33190), resourceCulture);
             }
         }
 
@@ -437,7 +437,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33206), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33206), resourceCulture);
             }
         }
 
@@ -445,7 +445,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33162), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33162), resourceCulture);
             }
         }
 
@@ -453,7 +453,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33253), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33253), resourceCulture);
             }
         }
 
@@ -461,7 +461,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33261), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33261), resourceCulture);
             }
         }
 
@@ -469,7 +469,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33219), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33219), resourceCulture);
             }
         }
 
@@ -477,7 +477,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33233), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33233), resourceCulture);
             }
         }
 
@@ -485,7 +485,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32801), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32801), resourceCulture);
             }
         }
 
@@ -493,7 +493,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32817), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32817), resourceCulture);
             }
         }
 
@@ -501,7 +501,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32831), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32831), resourceCulture);
             }
         }
 
@@ -509,7 +509,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32778), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32778), resourceCulture);
             }
         }
 
@@ -517,7 +517,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32786), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32786), resourceCulture);
             }
         }
 
@@ -525,7 +525,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32869), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32869), resourceCulture);
             }
         }
 
@@ -533,7 +533,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32882), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32882), resourceCulture);
             }
         }
 
@@ -541,7 +541,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32892), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32892), resourceCulture);
             }
         }
 
@@ -549,7 +549,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32847), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32847), resourceCulture);
             }
         }
 
@@ -557,7 +557,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32863), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32863), resourceCulture);
             }
         }
 
@@ -565,7 +565,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32938), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32938), resourceCulture);
             }
         }
 
@@ -573,7 +573,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32954), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32954), resourceCulture);
             }
         }
 
@@ -581,7 +581,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32919), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32919), resourceCulture);
             }
         }
 
@@ -589,7 +589,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33002), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33002), resourceCulture);
             }
         }
 
@@ -597,7 +597,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(33016), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(33016), resourceCulture);
             }
         }
 
@@ -605,7 +605,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(32976), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(32976), resourceCulture);
             }
         }
 
@@ -613,7 +613,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(34607), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(34607), resourceCulture);
             }
         }
 
@@ -621,7 +621,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(34579), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(34579), resourceCulture);
             }
         }
 
@@ -629,7 +629,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(34675), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(34675), resourceCulture);
             }
         }
 
@@ -637,7 +637,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(34632), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(34632), resourceCulture);
             }
         }
 
@@ -645,7 +645,7 @@ namespace Host.Web.Texts
         {
             get
             {
-                return ResourceManager.GetString(StringTable.GetString(34729), resourceCulture);
+                return ResourceManager.GetString(StringTable.Get(34729), resourceCulture);
             }
         }
     }
