@@ -200,7 +200,7 @@ namespace Certes
                     throw new InvalidOperationException("The account does not exist.");
                 }
             }
-            return new OrderContext(this, account, domains.Select(domain => new AuthorizationContext(this, account, domain, IsValidated(account, domain))).ToList());
+            return new OrderContext(this, domains.Select(domain => new AuthorizationContext(this, account, domain, IsValidated(account, domain))).ToList());
         }
 
         private bool IsValidated(string account, string domain)
@@ -266,7 +266,7 @@ namespace Certes
         }
     }
 
-    internal sealed class OrderContext(Authority authority, string account, List<AuthorizationContext> authorizations) : IOrderContext
+    internal sealed class OrderContext(Authority authority, List<AuthorizationContext> authorizations) : IOrderContext
     {
         private bool issued;
 
