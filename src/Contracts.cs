@@ -196,15 +196,13 @@ public interface ILineReader : IDisposable
 public interface ILineWriter : IDisposable
 {
     void WriteLine(string line);
-    void Flush();
     void Commit();
 }
 
-/// <summary>A stored mail: its file name and its mailbox's folder.</summary>
+/// <summary>A stored mail, by its file name.</summary>
 public interface ISecureResource
 {
     string Name { get; }
-    string Folder { get; }
 }
 
 /// <summary>A protocol host whose listeners hand it their connections (ServerConfigBase).</summary>
