@@ -1,7 +1,7 @@
 // Stand-in for the Certes ACME client, which is not served here, and for the certificate
 // authority behind it, which cannot be reached from here. It has only the members that
 // AcmeCertificateClient, AcmeChallengeServer and ServerEnvironmentExtensions call. The authority
-// lives in this process: it keeps accounts and orders in memory, checks each HTTP-01 challenge by
+// lives in this process: it keeps its accounts in memory, checks each HTTP-01 challenge by
 // fetching its key authorization from http://<domain>/.well-known/acme-challenge/<token> and
 // comparing it, and issues the certificate for the CSR's name with its own CA key.
 using System;
@@ -65,10 +65,9 @@ namespace Certes
         public byte[] ToDer() => der;
     }
 
-    public sealed class CertificateChain(byte[] certificate, byte[] issuer)
+    public sealed class CertificateChain(byte[] certificate)
     {
         public CertificateContent Certificate { get; } = new CertificateContent(certificate);
-        public CertificateContent Issuer { get; } = new CertificateContent(issuer);
     }
 
     public sealed class PfxBuilder(byte[] certificate, IKey key)
@@ -118,7 +117,7 @@ namespace Certes
         /// </summary>
         public Task Account()
         {
-            authority.Register(((RsaKey)AccountKey).Thumbprint(), null);
+            authority.Register(((RsaKey)AccountKey).Thumbprint());
             return Task.CompletedTask;
         }
 
@@ -128,7 +127,7 @@ namespace Certes
             {
                 throw new InvalidOperationException("The terms of service must be agreed to.");
             }
-            authority.Register(((RsaKey)AccountKey).Thumbprint(), email);
+            authority.Register(((RsaKey)AccountKey).Thumbprint());
             return Task.CompletedTask;
         }
 
@@ -152,9 +151,8 @@ namespace Certes
 
         private readonly Uri directory;
         private readonly X509Certificate2 caCertificate;
-        private readonly Dictionary<string, string> accounts = new Dictionary<string, string>();
+        private readonly HashSet<string> accounts = new HashSet<string>();
         private readonly Dictionary<string, HashSet<string>> validatedDomains = new Dictionary<string, HashSet<string>>();
-        private readonly HashSet<string> revoked = new HashSet<string>();
         private int nextId;
 
         private Authority(Uri directory)
@@ -178,14 +176,11 @@ namespace Certes
             }
         }
 
-        public void Register(string account, string email)
+        public void Register(string account)
         {
             lock (accounts)
             {
-                if (!accounts.ContainsKey(account) || email != null)
-                {
-                    accounts[account] = email;
-                }
+                accounts.Add(account);
             }
         }
 
@@ -195,7 +190,7 @@ namespace Certes
         {
             lock (accounts)
             {
-                if (!accounts.ContainsKey(account))
+                if (!accounts.Contains(account))
                 {
                     throw new InvalidOperationException("The account does not exist.");
                 }
@@ -248,7 +243,7 @@ namespace Certes
             var serial = RandomNumberGenerator.GetBytes(16);
             serial[0] &= 0x7f;
             using var certificate = request.Create(caCertificate, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(90), serial);
-            return new CertificateChain(certificate.RawData, caCertificate.RawData);
+            return new CertificateChain(certificate.RawData);
         }
 
         public void Revoke(byte[] der, RsaKey key)
@@ -258,10 +253,6 @@ namespace Certes
             if (!publicKey.ExportParameters(false).Modulus.SequenceEqual(key.Rsa.ExportParameters(false).Modulus))
             {
                 throw new InvalidOperationException("The key does not belong to the certificate.");
-            }
-            lock (revoked)
-            {
-                revoked.Add(certificate.SerialNumber);
             }
         }
     }
