@@ -49,12 +49,7 @@ internal sealed class SmtpSession : GatewayClientBase<FirstServer>
     internal override void Initialize()
     {
         Stream = TraceWriter;
-        int port = Stream.LocalPort ?? 0;
-        if (Context.IsImplicitTlsPort(port))
-        {
-            Stream.StartTlsServerDefault();
-        }
-        bool tlsRequired = Context.RequiresTls(port);
+        bool tlsRequired = Context.StartConnection(Stream);
 
         Stream.WriteLine($"220 {Accounts.Domain} ESMTP ready");
         while (true)

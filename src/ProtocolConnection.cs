@@ -119,9 +119,7 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
     {
         // The reader is created lazily over whatever stream is current, so clearing it after a TLS
         // upgrade makes the next read use the SslStream.
-        var reader = _reader ?? (_reader = new LineReader(new CancellableStream(_stream, _isCancelled), _encoding));
-
-        string line = reader.ReadLine();
+        string line = Reader.ReadLine();
         if (TraceTraffic)
         {
             LoggerExtensions.LogDebug(_logSource, StringTable.Get(2395) + line);
@@ -134,9 +132,10 @@ internal sealed class ProtocolConnection : IProtocolConnection, ILineChannel, ID
     /// </summary>
     public byte[] ReadBytes(int count)
     {
-        var reader = _reader ?? (_reader = new LineReader(new CancellableStream(_stream, _isCancelled), _encoding));
-        return reader.ReadBytes(count);
+        return Reader.ReadBytes(count);
     }
+
+    private LineReader Reader => _reader ?? (_reader = new LineReader(new CancellableStream(_stream, _isCancelled), _encoding));
 
     private void WriteRaw(string text)
     {

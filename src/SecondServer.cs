@@ -45,12 +45,7 @@ internal sealed class Pop3Session : GatewayClientBase<SecondServer>
     internal override void Initialize()
     {
         Stream = TraceWriter;
-        int port = Stream.LocalPort ?? 0;
-        if (Context.IsImplicitTlsPort(port))
-        {
-            Stream.StartTlsServerDefault();
-        }
-        bool tlsRequired = Context.RequiresTls(port);
+        bool tlsRequired = Context.StartConnection(Stream);
 
         Stream.WriteLine("+OK POP3 server ready");
         while (true)

@@ -153,14 +153,17 @@ internal abstract class ServerConfigBase<TContext>
 
 
     /// <summary>
-    /// Whether a connection on this port starts with TLS at once.
+    /// Starts TLS at once on a connection to the implicit TLS port, and tells whether the connection
+    /// must be secured before it may authenticate (every port but the unencrypted one).
     /// </summary>
-    internal bool IsImplicitTlsPort(int port) => ToDefaultPort(port) == DefaultImplicitTlsPort;
+    internal bool StartConnection(IProtocolConnection connection)
+    {
+        int defaultPort = ToDefaultPort(connection.LocalPort ?? 0);
+        if (defaultPort == DefaultImplicitTlsPort)
+            connection.StartTlsServerDefault();
 
-    /// <summary>
-    /// Whether a connection on this port must be secured before it may authenticate.
-    /// </summary>
-    internal bool RequiresTls(int port) => !SupportsUnencrypted || ToDefaultPort(port) != DefaultUnencryptedPort.Value;
+        return defaultPort != DefaultUnencryptedPort;
+    }
 
     /// <summary>
     /// Yields two ports, or three when unencrypted is supported. The result is lazy, so it is
