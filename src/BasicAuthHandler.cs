@@ -50,9 +50,8 @@ public class BasicAuthHandler : AuthenticationHandler<AuthenticationSchemeOption
             // Malformed base64 throws here and falls through to the catch, which reports the same
             // failure.
             var credentialBytes = Convert.FromBase64String(header.Parameter);
-            // Splitting on every colon means a password that contains a colon gives more than two
-            // parts and is rejected.
-            var credentials = Encoding.UTF8.GetString(credentialBytes).Split(':');
+            // Only the first colon separates the user name, so a password may contain colons.
+            var credentials = Encoding.UTF8.GetString(credentialBytes).Split(':', 2);
             // The decoded bytes are cleared as soon as the string has been split; the strings
             // themselves stay in memory.
             ByteArrayStreamExtensions.ClearBytes(credentialBytes);

@@ -55,8 +55,10 @@ internal sealed class CancellableStream : Stream {
 	}
 
 	private void ResetBuffer() {
-		if (stream.CanSeek)
-			position = stream.Position;
+		// On a stream that cannot seek, the bytes read ahead are still the next ones to read.
+		if (!stream.CanSeek)
+			return;
+		position = stream.Position;
 		bufferPosition = 0;
 		bufferLength = 0;
 	}
@@ -182,11 +184,19 @@ internal sealed class CancellableStream : Stream {
 		// ReadByte reads ahead, so the wrapped stream may sit past the logical position. For
 		// example, with 4096 bytes buffered from position 0 and 10 consumed, the wrapped stream is
 		// at 4096. It is moved back to 10 so the 4086 unconsumed bytes are not skipped.
+		// A stream that cannot seek gives the bytes read ahead first.
 		if (stream.CanSeek)
 			stream.Position = position;
+		else if (bufferPosition < bufferLength) {
+			int buffered = Math.Min(count, bufferLength - bufferPosition);
+			Array.Copy(this.buffer, bufferPosition, buffer, offset, buffered);
+			bufferPosition += buffered;
+			position += buffered;
+			return buffered;
+		}
 		int bytesRead = stream.Read(buffer, offset, count);
-		// Drops the read-ahead buffer, which no longer matches the wrapped stream, and resyncs
-		// position when seekable.
+		// When seekable, drops the read-ahead buffer, which no longer matches the wrapped stream,
+		// and resyncs position.
 		ResetBuffer();
 		return bytesRead;
 	}

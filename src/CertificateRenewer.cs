@@ -101,7 +101,8 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
 
     private void ApplyCertificate(AcmeCertificateClient client, bool useTest)
     {
-        string password = "111";
+        // The PFX is only read back here, so each export gets its own random password.
+        string password = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
 
         // PersistKeySet and MachineKeySet keep the private key in the machine store, and
         // Exportable lets it be saved again.

@@ -4,7 +4,8 @@ using System.Threading;
 
 /// <summary>
 /// Listens on one address and port and gives each accepted connection its own background thread;
-/// Start2 and Stop lock on this so they never overlap.
+/// Start2 and Stop lock on this so they never overlap; Stop waits for the listen thread after the
+/// lock.
 /// </summary>
 sealed class ChallengeListener : System.IDisposable
 {
@@ -58,6 +59,7 @@ sealed class ChallengeListener : System.IDisposable
     }
     public void Stop()
     {
+        Thread thread;
         lock (this)
         {
             if (tcpListener == null)
@@ -70,15 +72,16 @@ sealed class ChallengeListener : System.IDisposable
             // catch handles.
             tcpListener.Stop();
 
-            // Stop can run on the listen thread itself when the host shuts down, and joining
-            // itself would never return.
-            if (listenThread != Thread.CurrentThread)
-            {
-                listenThread.Join();
-            }
-
+            thread = listenThread;
             listenThread = null;
             tcpListener = null;
+        }
+
+        // Stop can run on the listen thread itself when the host shuts down, and joining itself
+        // would never return. The join waits outside the lock, which that call of Stop takes.
+        if (thread != Thread.CurrentThread)
+        {
+            thread.Join();
         }
     }
 

@@ -173,7 +173,13 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
             }
 
             fileStream = fileSystem.OpenReadStream(filePath);
-            cryptoStream = cipher.DecryptStream(fileStream, packageName, keyName, passphrase, out disposables);
+            try {
+                cryptoStream = cipher.DecryptStream(fileStream, packageName, keyName, passphrase, out disposables);
+            } catch {
+                // A wrong passphrase or a damaged header returns no object to dispose.
+                fileStream.Dispose();
+                throw;
+            }
             // The reader does not own the crypto stream (leaveOpen true), so Dispose closes each
             // layer explicitly.
             reader = new(cryptoStream, EncodingFactory.CreateWindows1252(),

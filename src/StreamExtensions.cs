@@ -19,6 +19,8 @@ static class StreamExtensions {
     // Sized from Length, which is why the stream must be seekable.
     byte[] buffer = new byte[stream.Length];
     try {
+      // The whole stream is read, whatever the caller's position.
+      stream.Position = 0;
       stream.ReadFully(buffer, 0, buffer.Length);
     } finally {
       stream.Position = position;

@@ -375,9 +375,9 @@ internal static class EncodingFactory
 	{
 		// The provider's encoding is read-only, so it is cloned before the fallback is set.
 		Encoding encoding = (Encoding)CodePagesEncodingProvider.Instance.GetEncoding(1252).Clone();
-		// Characters outside code page 1252 are encoded as the replacement character instead of
-		// raising an error.
-		encoding.EncoderFallback = new EncoderReplacementFallback("\ufffd");
+		// Characters outside code page 1252 are encoded as '?' instead of raising an error; the
+		// replacement must itself be in the code page.
+		encoding.EncoderFallback = new EncoderReplacementFallback("?");
 
 		return encoding;
 	}

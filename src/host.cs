@@ -44,13 +44,14 @@ sealed class CancellableStream : Stream {
 	}
 	/// <summary>
 	/// On a seekable inner stream, any bytes still in the buffer are discarded and the logical
-	/// position is resynced.
+	/// position is resynced. On any other stream they are still the next bytes to read, so they stay.
 	/// </summary>
 	private void ResetBuffer() {
-		if (_inner.CanSeek) {
-			_position = _inner.Position;
+		if (!_inner.CanSeek) {
+			return;
 		}
 
+		_position = _inner.Position;
 		_bufferOffset = 0;
 		_bufferCount = 0;
 	}
@@ -110,11 +111,17 @@ sealed class CancellableStream : Stream {
 
 	/// <summary>
 	/// Bulk read bypasses the buffer: rewind the inner stream to the logical position, then drop
-	/// any bytes read ahead.
+	/// any bytes read ahead. An inner stream that cannot rewind gives the bytes read ahead first.
 	/// </summary>
 	public override int Read(byte[] buffer, int offset, int count) {
 		if (_inner.CanSeek) {
 			_inner.Position = _position;
+		} else if (_bufferOffset < _bufferCount) {
+			var buffered = Math.Min(count, _bufferCount - _bufferOffset);
+			Array.Copy(_buffer, _bufferOffset, buffer, offset, buffered);
+			_bufferOffset += buffered;
+			_position += buffered;
+			return buffered;
 		}
 
 		var result = _inner.Read(buffer, offset, count);

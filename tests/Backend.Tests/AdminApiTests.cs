@@ -92,6 +92,7 @@ public class AdminApiTests : IDisposable
         Assert.IsType<ConflictObjectResult>(mailboxes.Delete(Active, null));
         AddMail(Suspended);
         Assert.IsType<ConflictObjectResult>(mailboxes.Delete(Suspended, new ForceOption { Force = false }));
+        Assert.IsType<ConflictObjectResult>(mailboxes.Delete(Suspended, null));
         Assert.NotNull(store.Database.GetUserMailbox(Suspended));
 
         Assert.IsType<NoContentResult>(mailboxes.Delete(Suspended, new ForceOption { Force = true }));

@@ -29,7 +29,7 @@ public class MailStoreTests
         store.Open();
         var mail = store.MailStore();
 
-        var name = WriteMail(mail, true, "Subject: hello", "", "body \u00e4");
+        var name = WriteMail(mail, true, "Subject: hello", "", "body \u00e4 \u0436");
 
         Assert.Equal(name, Assert.Single(mail.ListKeys(Id)));
         Assert.Equal(1, mail.Count(Id));
@@ -41,7 +41,7 @@ public class MailStoreTests
                 lines.Add(reader.ReadLine());
             }
         }
-        Assert.Equal(new[] { "Subject: hello", "", "body \u00e4" }, lines);
+        Assert.Equal(new[] { "Subject: hello", "", "body \u00e4 ?" }, lines);
         Assert.DoesNotContain("hello", File.ReadAllText(Path.Combine(store.Paths.DataDirectory, Id, name + ".dat"), Encoding.Latin1));
 
         mail.RenameKey(Id, name);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -54,6 +55,25 @@ public class ServerTests
         Assert.Equal(certificate.Thumbprint, loaded.Thumbprint);
         Assert.True(loaded.HasPrivateKey);
         Assert.Equal(rsa.ExportParameters(false).Modulus, loaded.GetRSAPrivateKey().ExportParameters(false).Modulus);
+    }
+
+    [Fact]
+    public void NoByteIsLostWhereverTheReadStarts()
+    {
+        var bytes = Encoding.ASCII.GetBytes("BDAT 5\r\nhello");
+        using var memory = new MemoryStream(bytes) { Position = 4 };
+        Assert.Equal(bytes, memory.ToByteArray());
+
+        using var stream = new CancellableStream(new NetworkLikeStream(bytes), null);
+        Assert.Equal('B', stream.ReadByte());
+        var rest = new byte[bytes.Length - 1];
+        Assert.Equal(rest.Length, stream.Read(rest, 0, rest.Length));
+        Assert.Equal(bytes[1..], rest);
+    }
+
+    private sealed class NetworkLikeStream(byte[] bytes) : MemoryStream(bytes)
+    {
+        public override bool CanSeek => false;
     }
 
     [Theory]

@@ -37,7 +37,7 @@ internal sealed class RecordingSink(AccountDatabase database, ClockBase clock, D
 internal sealed class TestStore : IDisposable
 {
     public const string UserName = "admin";
-    public const string UserPassword = "admin-password";
+    public const string UserPassword = "admin:password";
 
     public readonly string Root = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
     public readonly FileSystemService FileSystem = new FileSystemService();

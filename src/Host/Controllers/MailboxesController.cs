@@ -120,9 +120,9 @@ namespace Host.Controllers
 
             if (mailbox.Status != EntityStatus.Suspended)
                 return Conflict("Mailbox is not suspended");
-            // A null body leaves Force null, so this check is skipped and deletion goes ahead even
-            // when mail remains; only an explicit false enforces the empty-mailbox rule.
-            if (deleteModel?.Force == false && _deleterModel.GetOptionValue(mailbox.ID) > 0)
+            // Only an explicit true Force deletes a mailbox that still holds mail; a missing body
+            // or Force value counts as false, as it does for the removal below.
+            if (deleteModel?.Force != true && _deleterModel.GetOptionValue(mailbox.ID) > 0)
                 return Conflict("Mailbox is not suspended");
 
             // The mailbox is marked deleted before the background removal starts, so the request
