@@ -70,7 +70,7 @@ public sealed class AcmeCertificateClient
             else
             {
                 await client.LoadChallengesAsync(progress);
-                progress?.Report(string.Format(LetsEncryptResources.ResourceText08, port));
+                progress?.Report(string.Format(LetsEncryptResources.StartingChallengeServer, port));
 
                 log?.Invoke(LogLevel.Information, StringTable.Get(43892));
                 // The challenge server has to be running before ValidateChallengesAsync, because
@@ -79,7 +79,7 @@ public sealed class AcmeCertificateClient
                 using (provider.StartChallengeServer(port, progress, client._challenges, client))
                 {
                     await client.ValidateChallengesAsync(progress);
-                    progress?.Report(LetsEncryptResources.ResourceText11);
+                    progress?.Report(LetsEncryptResources.WaitingForValidation);
                     while (true)
                     {
                         // Fixed five-second pause before each poll, including the first, so
@@ -104,7 +104,7 @@ public sealed class AcmeCertificateClient
                             {
                                 var challenge = await authorization.Http();
                                 var challengeResource = await challenge.Resource();
-                                var message = string.Format(LetsEncryptResources.ResourceText09,
+                                var message = string.Format(LetsEncryptResources.ChallengeFailed,
                                                             challenge.Location.ToString(),
                                                             challengeResource.Error?.Status.ToString(),
                                                             challengeResource.Error?.Type,
@@ -125,7 +125,7 @@ public sealed class AcmeCertificateClient
                         }
                     }
 
-                    progress?.Report(LetsEncryptResources.ResourceText10);
+                    progress?.Report(LetsEncryptResources.ChallengesValid);
                     log?.Invoke(LogLevel.Information, StringTable.Get(43949));
                 }
             }
@@ -138,7 +138,7 @@ public sealed class AcmeCertificateClient
             // Every failure, including one from the challenge server or finalizing, is logged and
             // reported, and the caller gets null instead of an exception.
             log?.Invoke(LogLevel.Error, null, ex);
-            progress?.Report(string.Format(LetsEncryptResources.ResourceText03, ex.Message));
+            progress?.Report(string.Format(LetsEncryptResources.CertificateRequestFailed, ex.Message));
             return null;
         }
     }
@@ -152,14 +152,14 @@ public sealed class AcmeCertificateClient
         // later runs skip registration.
         if (_context.Responses.TryGetValue(_environment, out var accountKey))
         {
-            progress?.Report(string.Format(LetsEncryptResources.ResourceText07, _environment == AccountKeyType.Production ? StringTable.Get(38600) : StringTable.Get(38592)));
+            progress?.Report(string.Format(LetsEncryptResources.UsingExistingAccount, _environment == AccountKeyType.Production ? StringTable.Get(38600) : StringTable.Get(38592)));
             _log?.Invoke(LogLevel.Information, StringTable.Get(38613)+_context.Token+StringTable.Get(38197)+serviceUri);
             _acme = new AcmeContext(serviceUri, KeyFactory.FromDer(accountKey));
             await _acme.Account();
         }
         else
         {
-            progress?.Report(string.Format(LetsEncryptResources.ResourceText02, _environment == AccountKeyType.Production ? StringTable.Get(38600) : StringTable.Get(38592)));
+            progress?.Report(string.Format(LetsEncryptResources.CreatingAccount, _environment == AccountKeyType.Production ? StringTable.Get(38600) : StringTable.Get(38592)));
             _log?.Invoke(LogLevel.Information, StringTable.Get(38200)+_context.Token+StringTable.Get(38271)+serviceUri);
             _acme = new AcmeContext(serviceUri);
             // The second argument agrees to the terms of service.
@@ -173,7 +173,7 @@ public sealed class AcmeCertificateClient
 
     private async Task<OrderStatus> PlaceOrderAsync(IProgress<string> progress)
     {
-        progress?.Report(string.Format(LetsEncryptResources.ResourceText04, string.Join(StringTable.Get(37960), _domains)));
+        progress?.Report(string.Format(LetsEncryptResources.PlacingOrder, string.Join(StringTable.Get(37960), _domains)));
         _log?.Invoke(LogLevel.Information, StringTable.Get(37965)+string.Join(StringTable.Get(37960), _domains));
         _order = await _acme.NewOrder(_domains);
 
@@ -191,7 +191,7 @@ public sealed class AcmeCertificateClient
 
     private async Task LoadChallengesAsync(IProgress<string> progress)
     {
-        progress?.Report(LetsEncryptResources.ResourceText01);
+        progress?.Report(LetsEncryptResources.LoadingChallenges);
         _log?.Invoke(LogLevel.Information, StringTable.Get(38213)+_order.Location);
         _authorizations = await _order.Authorizations();
         _challenges = new List<IChallengeContext>();
@@ -222,7 +222,7 @@ public sealed class AcmeCertificateClient
 
     private async Task ValidateChallengesAsync(IProgress<string> progress)
     {
-        progress?.Report(LetsEncryptResources.ResourceText05);
+        progress?.Report(LetsEncryptResources.ValidatingChallenges);
         _log?.Invoke(LogLevel.Information, StringTable.Get(38134));
         
         foreach (var challenge in _challenges)
@@ -233,7 +233,7 @@ public sealed class AcmeCertificateClient
     
     private async Task FinalizeOrderAsync(IProgress<string> progress)
     {
-        progress?.Report(LetsEncryptResources.ResourceText06);
+        progress?.Report(LetsEncryptResources.FinalizingOrder);
         _log?.Invoke(LogLevel.Information, StringTable.Get(44004)+string.Join(StringTable.Get(43984), _domains));
         
         // A new RSA key is made for each certificate and kept so the PFX can be exported and the

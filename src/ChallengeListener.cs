@@ -4,7 +4,7 @@ using System.Threading;
 
 /// <summary>
 /// Listens on one address and port and gives each accepted connection its own background thread;
-/// Start2 and Stop lock on this so they never overlap; Stop waits for the listen thread after the
+/// Start and Stop lock on this so they never overlap; Stop waits for the listen thread after the
 /// lock.
 /// </summary>
 sealed class ChallengeListener : System.IDisposable
@@ -38,7 +38,7 @@ sealed class ChallengeListener : System.IDisposable
     {
         Stop();
     }
-    public void Start2()
+    public void Start()
     {
         lock (this)
         {

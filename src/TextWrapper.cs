@@ -1,5 +1,5 @@
 internal static class TextWrapper {
-    private static readonly System.Globalization.CultureInfo MSGW_WIN_24_4_0_847_srrayhxnfm = new(StringTable.Get(40242));
+    private static readonly System.Globalization.CultureInfo DateCulture = new(StringTable.Get(40242));
     /// <summary>
     /// Words are split on single spaces only, so runs of spaces give empty words that are kept as
     /// they are.
@@ -32,6 +32,6 @@ internal static class TextWrapper {
         }
     }
     public static string FormatDate(System.DateTimeOffset dt) {
-        return dt.ToString(StringTable.Get(40661), MSGW_WIN_24_4_0_847_srrayhxnfm) + dt.ToString(StringTable.Get(40239), MSGW_WIN_24_4_0_847_srrayhxnfm).Replace(StringTable.Get(40240), "");
+        return dt.ToString(StringTable.Get(40661), DateCulture) + dt.ToString(StringTable.Get(40239), DateCulture).Replace(StringTable.Get(40240), "");
     }
 }

@@ -72,7 +72,7 @@ public static class WebHostLauncher
 		// started before the web host is built.
 		foreach (var listener in CreateListeners(firstServer, IPAddress.Any).Concat(CreateListeners(firstServer, IPAddress.IPv6Any)).Concat(CreateListeners(secondServer, IPAddress.Any)).Concat(CreateListeners(secondServer, IPAddress.IPv6Any))) 
 			{
-			listener.Start2();
+			listener.Start();
 			}
 
 		if(settings.LetsEncrypt?.Enabled ?? false) 

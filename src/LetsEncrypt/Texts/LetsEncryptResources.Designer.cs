@@ -43,67 +43,67 @@ namespace LetsEncrypt.Texts {
             }
         }
         
-        public static string ResourceText01 {
+        public static string LoadingChallenges {
             get {
                 return ResourceManager.GetString(StringTable.Get(43631), resourceCulture);
             }
         }
         
-        public static string ResourceText02 {
+        public static string CreatingAccount {
             get {
                 return ResourceManager.GetString(StringTable.Get(43592), resourceCulture);
             }
         }
         
-        public static string ResourceText03 {
+        public static string CertificateRequestFailed {
             get {
                 return ResourceManager.GetString(StringTable.Get(43685), resourceCulture);
             }
         }
         
-        public static string ResourceText04 {
+        public static string PlacingOrder {
             get {
                 return ResourceManager.GetString(StringTable.Get(43707), resourceCulture);
             }
         }
         
-        public static string ResourceText05 {
+        public static string ValidatingChallenges {
             get {
                 return ResourceManager.GetString(StringTable.Get(43670), resourceCulture);
             }
         }
         
-        public static string ResourceText06 {
+        public static string FinalizingOrder {
             get {
                 return ResourceManager.GetString(StringTable.Get(43765), resourceCulture);
             }
         }
         
-        public static string ResourceText07 {
+        public static string UsingExistingAccount {
             get {
                 return ResourceManager.GetString(StringTable.Get(43731), resourceCulture);
             }
         }
         
-        public static string ResourceText08 {
+        public static string StartingChallengeServer {
             get {
                 return ResourceManager.GetString(StringTable.Get(43301), resourceCulture);
             }
         }
         
-        public static string ResourceText09 {
+        public static string ChallengeFailed {
             get {
                 return ResourceManager.GetString(StringTable.Get(43268), resourceCulture);
             }
         }
         
-        public static string ResourceText10 {
+        public static string ChallengesValid {
             get {
                 return ResourceManager.GetString(StringTable.Get(43295), resourceCulture);
             }
         }
         
-        public static string ResourceText11 {
+        public static string WaitingForValidation {
             get {
                 return ResourceManager.GetString(StringTable.Get(43387), resourceCulture);
             }

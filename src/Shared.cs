@@ -349,37 +349,36 @@ internal static class EnvironmentDetector
     {
         // A command-line argument takes precedence over the environment variable; the first
         // argument matching the prefix wins and later ones are ignored.
-        var be = provider.GetCommandLineArgs().FirstOrDefault(argument => argument.StartsWith(StringTable.Get(44612)));
-        var bf = be;
-        string c;
+        var argument = provider.GetCommandLineArgs().FirstOrDefault(candidate => candidate.StartsWith(StringTable.Get(44612)));
+        string value;
 
-        if (bf != null)
+        if (argument != null)
         {
             // The value is the remainder after the prefix length is cut off, so an argument
             // consisting of the prefix alone gives an empty value and falls through to Productive.
-            c = bf.Substring(StringTable.Get(45050).Length);
+            value = argument.Substring(StringTable.Get(45050).Length);
         }
         else
         {
             // Used only when no matching argument exists; a missing variable yields null.
-            c = provider.GetEnvironmentVariable(variableName);
+            value = provider.GetEnvironmentVariable(variableName);
         }
 
         // Comparison is case-insensitive because both the argument and the variable are
         // upper-cased first; null stays null and falls through to Productive.
-        c = c?.ToUpperInvariant();
+        value = value?.ToUpperInvariant();
 
-        if (c == StringTable.Get(44992))
+        if (value == StringTable.Get(44992))
         {
             return PlatformShared.EnvironmentType.Development;
         }
 
-        if (c == StringTable.Get(44996))
+        if (value == StringTable.Get(44996))
         {
             return PlatformShared.EnvironmentType.Testing;
         }
 
-        if (c == StringTable.Get(45003))
+        if (value == StringTable.Get(45003))
         {
             return PlatformShared.EnvironmentType.Staging;
         }
