@@ -139,7 +139,7 @@ sealed class AccountRepository : IAccountStore {
 
   public PasswordInfo GetPassword(string id) {
     // Each call issues a new password rather than reading the current one.
-    this.database.GetMailboxKey(id, out byte[] password);
+    this.database.ResetMailboxKey(id, out byte[] password);
     try {
       this.database.SaveAll();
       return new PasswordInfo() {

@@ -126,7 +126,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
             LoggerExtensions.LogInformation(_logger, "CertificateCheck: useTest = " + (useTest ? "ТЕСТОВОГО" : "ПРОИЗВОДСТВЕННОГО") + " сертификата");
 
             {
-                var delayValue = EnvironmentDetector.Instance.GetEnvironmentVariable(ServerDefaults.CertificateStoragePath);
+                var delayValue = EnvironmentDetector.Instance.GetEnvironmentVariable(ServerDefaults.StartupDelayKey);
                 if (delayValue != null)
                 {
                     // A value that is not a number, or is zero or less, skips the delay.

@@ -35,8 +35,8 @@ public interface AccountDatabase
     IEnumerable<IMailbox> GetUserMailboxes();
     IMailbox GetUserMailbox(string ID);
     bool GetMailboxKeyVerified(string ID, byte[] PrivateKey);
-    void GetMailboxKey(string ID, out byte[] PrivateKey);
-    AccountRecord CreateSystemUser(string Username, out byte[] SigningKeyPrivateKey);
+    void ResetMailboxKey(string ID, out byte[] PrivateKey);
+    AccountRecord CreateSystemUser(string Username, out byte[] Password);
     IEnumerable<AccountRecord> GetAllSystemUsers();
     AccountRecord GetSystemUser(string ID);
     AccountRecord GetMSAUser(string Username);
@@ -58,7 +58,7 @@ public interface AccountRecord
     string ID { get; }
     string Name { get; }
     bool VerifyPassword(byte[] Password);
-    byte[] GeneratePasswordHash();
+    byte[] GeneratePassword();
 }
 
 public enum MailboxStatus
@@ -181,10 +181,10 @@ public interface ConnectionOptions
 {
     IEnumerable<string> ListKeys(string packageName);
     int Count(string packageName);
-    void Delete(string packageName, bool target);
+    void Delete(string packageName, bool recursive);
     ILineWriter CreateWriter(string packageName);
-    ILineReader OpenWrite(string packageName, string keyName, byte[] passphrase);
-    void RenameKey(string packageName, string keyName);
+    ILineReader OpenReader(string packageName, string keyName, byte[] passphrase);
+    void DeleteKey(string packageName, string keyName);
 }
 
 public interface ILineReader : IDisposable
@@ -288,8 +288,8 @@ public interface IAccountStore
 /// <summary>Mail left in a mailbox, for the admin API (StoreProxy).</summary>
 public interface IMailboxMaintenanceService
 {
-    void SetOptionValue(string key, bool value);
-    int GetOptionValue(string key);
+    void Delete(string mailboxId, bool force);
+    int Count(string mailboxId);
 }
 
 /// <summary>System users for the admin API (CredentialStore).</summary>

@@ -22,7 +22,7 @@ internal sealed class CredentialStore(AccountDatabase configManager) : ICredenti
 
 		// Raw password bytes are wiped in the finally block once decoded, even if decoding or
 		// Release throws.
-		byte[] bytes = account.GeneratePasswordHash();
+		byte[] bytes = account.GeneratePassword();
 		try {
 			var info = new PasswordInfo {
 				Password = System.Text.Encoding.UTF8.GetString(bytes)

@@ -65,13 +65,13 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// The flag selects which of the two directory operations runs; a missing directory is a silent
     /// no-op.
     /// </summary>
-    public void Delete(string packageName, bool target) {
+    public void Delete(string packageName, bool recursive) {
         var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
         if (!fileSystem.DirectoryExists(directory)) {
             return;
         }
 
-        if (target) {
+        if (recursive) {
             fileSystem.DeleteDirectoryRecursive(directory);
         } else {
             fileSystem.DeleteEmptyDirectory(directory);
@@ -92,10 +92,9 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     }
 
     /// <summary>
-    /// Despite its name, this opens an existing record for reading and needs the passphrase to
-    /// unseal the private key.
+    /// Opens an existing record for reading; the passphrase unseals the private key.
     /// </summary>
-    public ILineReader OpenWrite(string packageName, string keyName,
+    public ILineReader OpenReader(string packageName, string keyName,
         byte[] passphrase) {
         return new EncryptedLineReader(database, cipher, fileSystem,
             packageName, keyName, passphrase);
@@ -105,7 +104,7 @@ internal sealed class EncryptedFileStore : ConnectionOptions {
     /// Throws when either the package directory or the record file is absent, unlike the listing
     /// methods, which tolerate a missing directory.
     /// </summary>
-    public void RenameKey(string packageName, string keyName) {
+    public void DeleteKey(string packageName, string keyName) {
         var directory = fileSystem.CombinePath(database.DataDirectory, packageName);
         if (!fileSystem.DirectoryExists(directory))
             throw new InvalidOperationException("The shadow store is invalid.");

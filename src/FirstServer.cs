@@ -9,8 +9,8 @@ using System.Text;
 /// </summary>
 internal sealed class FirstServer : ServerConfigBase<FirstServer>, IFirstServer
 {
-    public FirstServer(ConnectionOptions options, AcmeLogger logger, AccountDatabase directory, HostResolver resolver, ClockBase retry)
-        : base(options, logger, directory, resolver, retry)
+    public FirstServer(ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clock)
+        : base(options, logger, accounts, resolver, clock)
     {
     }
 
@@ -23,7 +23,7 @@ internal sealed class FirstServer : ServerConfigBase<FirstServer>, IFirstServer
     public override string ProtocolName => StringTable.Get(44490);
 
     internal override GatewayClientBase<FirstServer> CreateSession(IProtocolConnection request)
-        => new SmtpSession(this, request, Options, Logger, Directory, Resolver, Retry);
+        => new SmtpSession(this, request, Options, Logger, Accounts, Resolver, Clock);
 }
 
 /// <summary>
@@ -48,7 +48,7 @@ internal sealed class SmtpSession : GatewayClientBase<FirstServer>
 
     internal override void Initialize()
     {
-        Stream = TraceWriter;
+        Stream = Connection;
         bool tlsRequired = Context.StartConnection(Stream);
 
         Stream.WriteLine($"220 {Accounts.Domain} ESMTP ready");
@@ -277,7 +277,7 @@ internal sealed class SmtpSession : GatewayClientBase<FirstServer>
 
     private void Deliver(List<string> message)
     {
-        string received = $"Received: from {clientName} ({Stream.RemoteEndPointText}) by {Accounts.Domain} with {(Stream.IsSecured ? "ESMTPSA" : "ESMTPA")}; {TextWrapper.FormatDate(ClientCredentials.LocalNowOffset)}";
+        string received = $"Received: from {clientName} ({Stream.RemoteEndPointText}) by {Accounts.Domain} with {(Stream.IsSecured ? "ESMTPSA" : "ESMTPA")}; {TextWrapper.FormatDate(Clock.LocalNowOffset)}";
         foreach (string id in recipients)
         {
             using (var writer = Options.CreateWriter(id))
@@ -306,8 +306,8 @@ internal sealed class SmtpSession : GatewayClientBase<FirstServer>
     {
         if (disposing)
         {
-            TraceWriter?.Dispose();
-            TraceWriter = null;
+            Connection?.Dispose();
+            Connection = null;
             Stream = null;
         }
     }

@@ -12,20 +12,20 @@ internal abstract class GatewayClientBase<TContext> : IDisposable where TContext
     protected readonly ConnectionOptions Options;
     protected readonly AcmeLogger Logger;
     protected readonly HostResolver Resolver;
-    protected readonly ClockBase ClientCredentials;
+    protected readonly ClockBase Clock;
     protected readonly AccountDatabase Accounts;
-    protected IProtocolConnection TraceWriter;
+    protected IProtocolConnection Connection;
     protected IProtocolConnection Stream;
     protected readonly Encoding TextEncoding = EncodingFactory.CreateWindows1252();
 
-    protected GatewayClientBase(TContext context, IProtocolConnection traceWriter, ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clientCredentials)
+    protected GatewayClientBase(TContext context, IProtocolConnection connection, ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clock)
     {
         // Every dependency is required; a null argument throws before any field is set.
         if (context == null)
         {
             throw new ArgumentNullException(StringTable.Get(48070));
         }
-        if (traceWriter == null)
+        if (connection == null)
         {
             throw new ArgumentNullException(StringTable.Get(48076));
         }
@@ -45,17 +45,17 @@ internal abstract class GatewayClientBase<TContext> : IDisposable where TContext
         {
             throw new ArgumentNullException(StringTable.Get(47667));
         }
-        if (clientCredentials == null)
+        if (clock == null)
         {
             throw new ArgumentNullException(StringTable.Get(47620));
         }
 
         Context = context;
-        TraceWriter = traceWriter;
+        Connection = connection;
         Options = options;
         Logger = logger;
         Resolver = resolver;
-        ClientCredentials = clientCredentials;
+        Clock = clock;
         Accounts = accounts;
     }
 

@@ -111,7 +111,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
         else
         {
             // No configuration was found. Set defaults
-            Data = new ServerConfig { CertificateStoreLocation = CertificateStore.Store, CertificateThumbprint = null, Domain = "smtp.mail", Port = ServerDefaults.DefaultPortValue, LogLevel = LogLevel.Information, BinaryMimeSupport = ServerDefaults.Initialized };
+            Data = new ServerConfig { CertificateStoreLocation = CertificateStore.Store, CertificateThumbprint = null, Domain = "smtp.mail", Port = ServerDefaults.DefaultPortValue, LogLevel = LogLevel.Information, BinaryMimeSupport = ServerDefaults.DefaultBinaryMimeSupport };
 
             Data.LetsEncrypt = new LetsEncryptSettings
             {
@@ -360,7 +360,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
     {
         // The ID is the new id with its dashes removed and lowercased, behind a "mailbox_" prefix.
         // The mailbox is only added in memory and is written to disk by SaveAll.
-        Mailbox User = new Mailbox()
+        Mailbox mailbox = new Mailbox()
         {
             ID = "mailbox_" + Clock.NewGuid().ToString().Replace("-", "").ToLowerInvariant(),
             KeyPair = KeyCipher.CreateKeyPair(out encryptionKeyPrivateKey)
@@ -368,9 +368,9 @@ internal sealed class GatewayConfigStore : AccountDatabase
 
         // Only the key pair is stored in the mailbox. The private key reaches the caller solely
         // through the out parameter.
-        UserData.Mailboxes.Add(User);
+        UserData.Mailboxes.Add(mailbox);
 
-        return User;
+        return mailbox;
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
     /// Generates a new encryption key pair for a given mailbox
     /// </summary>
     /// <param name="ID">The ID of the mailbox</param>
-    public void GetMailboxKey(string ID, out byte[] PrivateKey)
+    public void ResetMailboxKey(string ID, out byte[] PrivateKey)
     {
         var mailbox = UserData.Mailboxes.FirstOrDefault(m => m.ID == ID);
         if (mailbox == null)
@@ -444,7 +444,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
     /// <summary>
     /// Creates a system user
     /// </summary>
-    public AccountRecord CreateSystemUser(string Username, out byte[] SigningKeyPrivateKey)
+    public AccountRecord CreateSystemUser(string Username, out byte[] Password)
     {
         // Username & ID must be globally unique
         if (UserData.Users.Any(m => m.Name.ToLowerInvariant() == Username.ToLowerInvariant()))
@@ -454,7 +454,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
 
         User2 NewUser = new User2() { Name = Username, ID = "systemuser_" + Clock.NewGuid().ToString().Replace("-", "").ToLowerInvariant() };
         // The password itself will not be stored
-        SigningKeyPrivateKey = NewUser.GeneratePasswordHash();
+        Password = NewUser.GeneratePassword();
 
         // The user is added in memory only. The caller receives the plain password, while only its
         // hash is kept.
@@ -549,7 +549,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
         /// <summary>
         /// Generates a new random password, stores its hash and returns the password
         /// </summary>
-        public byte[] GeneratePasswordHash()
+        public byte[] GeneratePassword()
         {
             // Only the hash of the random token is kept on the user. The returned bytes are the
             // only copy of the password.

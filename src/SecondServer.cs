@@ -8,8 +8,8 @@ using System.Text;
 /// </summary>
 internal sealed class SecondServer : ServerConfigBase<SecondServer>, ISecondServer
 {
-    public SecondServer(ConnectionOptions options, AcmeLogger logger, AccountDatabase directory, HostResolver resolver, ClockBase retry)
-        : base(options, logger, directory, resolver, retry)
+    public SecondServer(ConnectionOptions options, AcmeLogger logger, AccountDatabase accounts, HostResolver resolver, ClockBase clock)
+        : base(options, logger, accounts, resolver, clock)
     {
     }
 
@@ -22,7 +22,7 @@ internal sealed class SecondServer : ServerConfigBase<SecondServer>, ISecondServ
     public override string ProtocolName => StringTable.Get(44497);
 
     internal override GatewayClientBase<SecondServer> CreateSession(IProtocolConnection request)
-        => new Pop3Session(this, request, Options, Logger, Directory, Resolver, Retry);
+        => new Pop3Session(this, request, Options, Logger, Accounts, Resolver, Clock);
 }
 
 /// <summary>
@@ -44,7 +44,7 @@ internal sealed class Pop3Session : GatewayClientBase<SecondServer>
 
     internal override void Initialize()
     {
-        Stream = TraceWriter;
+        Stream = Connection;
         bool tlsRequired = Context.StartConnection(Stream);
 
         Stream.WriteLine("+OK POP3 server ready");
@@ -138,7 +138,7 @@ internal sealed class Pop3Session : GatewayClientBase<SecondServer>
                 case "QUIT":
                     foreach (int n in deleted)
                     {
-                        Options.RenameKey(mailboxId, keys[n - 1]);
+                        Options.DeleteKey(mailboxId, keys[n - 1]);
                     }
                     Stream.WriteLine("+OK Bye");
                     return;
@@ -175,7 +175,7 @@ internal sealed class Pop3Session : GatewayClientBase<SecondServer>
     private List<string> ReadMessage(string key)
     {
         var lines = new List<string>();
-        using (var reader = Options.OpenWrite(mailboxId, key, password))
+        using (var reader = Options.OpenReader(mailboxId, key, password))
         {
             while (!reader.IsAtEnd)
             {
@@ -225,8 +225,8 @@ internal sealed class Pop3Session : GatewayClientBase<SecondServer>
             {
                 ByteArrayStreamExtensions.ClearBytes(password);
             }
-            TraceWriter?.Dispose();
-            TraceWriter = null;
+            Connection?.Dispose();
+            Connection = null;
             Stream = null;
         }
     }

@@ -25,9 +25,9 @@ internal abstract class ServerConfigBase<TContext>
     protected readonly AcmeLogger Logger;
 
     protected readonly HostResolver Resolver;
-    protected readonly ClockBase Retry;
+    protected readonly ClockBase Clock;
 
-    protected readonly AccountDatabase Directory;
+    protected readonly AccountDatabase Accounts;
 
     protected int InFlightCount;
     /// <summary>
@@ -71,32 +71,32 @@ internal abstract class ServerConfigBase<TContext>
 
     public ServerConfigBase(ConnectionOptions options,
                             AcmeLogger logger,
-                            AccountDatabase directory,
+                            AccountDatabase accounts,
                             HostResolver resolver,
-                            ClockBase retry)
+                            ClockBase clock)
     {
         if (options == null)
             throw new ArgumentNullException(nameof(options));
         if (logger == null)
             throw new ArgumentNullException(nameof(logger));
-        if (directory == null)
-            throw new ArgumentNullException(nameof(directory));
+        if (accounts == null)
+            throw new ArgumentNullException(nameof(accounts));
         if (resolver == null)
             throw new ArgumentNullException(nameof(resolver));
-        if (retry == null)
-            throw new ArgumentNullException(nameof(retry));
+        if (clock == null)
+            throw new ArgumentNullException(nameof(clock));
 
         Options = options;
         Logger = logger;
 
         Resolver = resolver;
-        Retry = retry;
+        Clock = clock;
 
-        Directory = directory;
+        Accounts = accounts;
 
         // Calls the abstract ProtocolName from the constructor, so a derived override must not
         // depend on its own fields, which are not yet assigned at this point.
-        PortSettings settings = directory.GetPortConfigurationValue(ProtocolName);
+        PortSettings settings = accounts.GetPortConfigurationValue(ProtocolName);
 
         // With no stored settings every port takes its protocol default, and UnencryptedPort stays
         // 0 when there is no unencrypted default.

@@ -460,7 +460,7 @@ internal static class ServerDefaults
     /// </summary>
     public static string PrivateKeyFileName => StringTable.Get(44673);
 
-    public static string CertificateStoragePath => StringTable.Get(44781);
+    public static string StartupDelayKey => StringTable.Get(44781);
 
     /// <summary>
     /// The name of the certificate file.
@@ -500,7 +500,7 @@ internal static class ServerDefaults
     /// Default state of Let's Encrypt certificate generation.
     /// </summary>
     internal const bool DefaultLetsEncryptEnabled = false;
-    public static readonly bool Initialized = true;
+    public static readonly bool DefaultBinaryMimeSupport = true;
 
     internal const bool DefaultOptionEnabled = true;
 

@@ -1,14 +1,14 @@
 /// <summary>
-/// Forwards option reads and writes to the connection settings; a null store fails at construction.
+/// Forwards mail counts and removals to the mail store; a null store fails at construction.
 /// </summary>
 internal sealed class StoreProxy(ConnectionOptions secretStore) : IMailboxMaintenanceService {
 	private readonly ConnectionOptions options = secretStore ?? throw new System.ArgumentNullException(StringTable.Get(44050));
 
-	public void SetOptionValue(string key, bool value) {
-		options.Delete(key, value);
+	public void Delete(string mailboxId, bool force) {
+		options.Delete(mailboxId, force);
 	}
 
-	public int GetOptionValue(string key) {
-		return options.Count(key);
+	public int Count(string mailboxId) {
+		return options.Count(mailboxId);
 	}
 }

@@ -240,7 +240,7 @@ public static class WebHostLauncher
 
         if (record != null)
             {
-            data = record.GeneratePasswordHash();
+            data = record.GeneratePassword();
             }
         else
             {

@@ -34,7 +34,7 @@ public class MailStoreTests
         Assert.Equal(name, Assert.Single(mail.ListKeys(Id)));
         Assert.Equal(1, mail.Count(Id));
         var lines = new List<string>();
-        using (var reader = mail.OpenWrite(Id, name, store.MailboxKeys[Id]))
+        using (var reader = mail.OpenReader(Id, name, store.MailboxKeys[Id]))
         {
             while (!reader.IsAtEnd)
             {
@@ -44,9 +44,9 @@ public class MailStoreTests
         Assert.Equal(new[] { "Subject: hello", "", "body \u00e4 ?" }, lines);
         Assert.DoesNotContain("hello", File.ReadAllText(Path.Combine(store.Paths.DataDirectory, Id, name + ".dat"), Encoding.Latin1));
 
-        mail.RenameKey(Id, name);
+        mail.DeleteKey(Id, name);
         Assert.Equal(0, mail.Count(Id));
-        Assert.Throws<InvalidOperationException>(() => mail.RenameKey(Id, name));
+        Assert.Throws<InvalidOperationException>(() => mail.DeleteKey(Id, name));
     }
 
     [Fact]
@@ -60,7 +60,7 @@ public class MailStoreTests
 
         Assert.True(store.Database.GetMailboxKeyVerified(Id, store.MailboxKeys[Id]));
         Assert.False(store.Database.GetMailboxKeyVerified(Id, wrong));
-        Assert.ThrowsAny<Exception>(() => mail.OpenWrite(Id, name, wrong));
+        Assert.ThrowsAny<Exception>(() => mail.OpenReader(Id, name, wrong));
     }
 
     [Fact]

@@ -83,7 +83,7 @@ namespace Host.Controllers
 
             // A mailbox that still holds mail in the maintenance service is also refused, with the
             // same suspended message as the status check.
-            if (_deleterModel.GetOptionValue(mailbox.ID)>0)
+            if (_deleterModel.Count(mailbox.ID)>0)
                 return Conflict("Mailbox is suspended");
 
             var result = _model.GetPassword(mailbox.ID);
@@ -122,7 +122,7 @@ namespace Host.Controllers
                 return Conflict("Mailbox is not suspended");
             // Only an explicit true Force deletes a mailbox that still holds mail; a missing body
             // or Force value counts as false, as it does for the removal below.
-            if (deleteModel?.Force != true && _deleterModel.GetOptionValue(mailbox.ID) > 0)
+            if (deleteModel?.Force != true && _deleterModel.Count(mailbox.ID) > 0)
                 return Conflict("Mailbox is not suspended");
 
             // The mailbox is marked deleted before the background removal starts, so the request
@@ -138,7 +138,7 @@ namespace Host.Controllers
                 try
                 {
                     // A missing body or missing Force value is passed on as false.
-                    _deleterModel.SetOptionValue(mailbox.ID, deleteModel?.Force ?? false);
+                    _deleterModel.Delete(mailbox.ID, deleteModel?.Force ?? false);
                     LoggerExtensions.LogDebug(Logger, "Mailbox", BuildAuditEntries(PairFactory.Create("Mailbox", mailbox.ID)));
                 }
                 catch (Exception ex)
@@ -170,7 +170,7 @@ namespace Host.Controllers
 
             // The mail count comes from the maintenance service, keyed by the stored ID rather
             // than the route value.
-            res.MailCount = _deleterModel.GetOptionValue(item.ID);
+            res.MailCount = _deleterModel.Count(item.ID);
 
             LoggerExtensions.LogDebug(Logger, "Count mail", BuildAuditEntries(PairFactory.Create("Mailbox", item.ID)));
             return res;
