@@ -35,14 +35,13 @@ internal sealed class AcmeChallengeServer : AcmeClientProvider
     {
         // The same port is used in every URL and for the Kestrel listener, so all challenge tokens
         // are served by one host.
-        int port = listenPort;
         var listen = new List<string>();
         
         foreach(var challenge in challenges)
         {
           // One URL per challenge token; an empty challenge list still starts a host that listens
           // on the port.
-          listen.Add($"http://0.0.0.0:{port}/.well-known/acme-challenge/{challenge.Token}");
+          listen.Add($"http://0.0.0.0:{listenPort}/.well-known/acme-challenge/{challenge.Token}");
         }
 
         return new RunningHost(
@@ -52,7 +51,7 @@ internal sealed class AcmeChallengeServer : AcmeClientProvider
             {
                 // Listening on any IP is set here too, so the host binds the port whatever the
                 // URLs above resolve to.
-                options.ListenAnyIP(port);
+                options.ListenAnyIP(listenPort);
                 options.AddServerHeader = false;
             })
             .Configure(app =>
@@ -63,19 +62,19 @@ internal sealed class AcmeChallengeServer : AcmeClientProvider
                     // token gets an answer.
                     var path = context.Request.Path.Value.Split('/').Last();
 
-                    LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} received", Array.Empty<KeyValuePair<string, string>>());
+                    LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} received");
                     // A null response means the token is unknown, which leads to a 404 rather than
                     // an empty body.
                     var text = certificateClient.GetKeyAuthorization(path);
                     if (text != null)
                     {
-                        LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} fulfilled", Array.Empty<KeyValuePair<string, string>>());
+                        LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} fulfilled");
                         // The response body is written as ASCII bytes.
                         await context.Response.BodyWriter.WriteAsync(System.Text.Encoding.ASCII.GetBytes(text));
                     }
                     else
                     {
-                        LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} rejected", Array.Empty<KeyValuePair<string, string>>());
+                        LoggerExtensions.LogDebug(Logger, $"Certes: Request for token {path} rejected");
                         context.Response.StatusCode = StatusCodes.Status404NotFound;
                       await context.Response.BodyWriter.WriteAsync(System.Text.Encoding.ASCII.GetBytes("Unknown acme-challenge"));
                     }

@@ -40,7 +40,7 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 		}
 		// Labels are padded to the longest key plus 2, so values line up; for a longest key of 7
 		// characters, every label takes 9.
-		int keyWidth = pairs.Max((KeyValuePair<string, string> pair) => pair.Key.Length) + 2;
+		int keyWidth = pairs.Max(pair => pair.Key.Length) + 2;
 		StringBuilder stringBuilder = new StringBuilder();
 		string firstPrefix = new string(' ', indent);
 		string nextPrefix = new string(' ', indent);
@@ -62,10 +62,9 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 			break;
 		}
 		bool isFirst = true;
-		KeyValuePair<string, string>[] array = pairs;
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < pairs.Length; i++)
 		{
-			KeyValuePair<string, string> keyValuePair = array[i];
+			KeyValuePair<string, string> keyValuePair = pairs[i];
 			string prefix = (isFirst ? firstPrefix : nextPrefix);
 			stringBuilder.AppendLine(prefix + (keyValuePair.Key + StringTable.Get(43494)).PadRight(keyWidth) + FormatValue(keyValuePair.Value, valueIndent));
 			if (isFirst)
@@ -79,15 +78,14 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 	private string FormatEntry(DateTime time, LogLevel level, string message, KeyValuePair<string, string>[] properties)
 	{
 		StringBuilder stringBuilder = new StringBuilder();
-		stringBuilder.AppendLine(FormatPairs(new KeyValuePair<string, string>[4]
+		stringBuilder.AppendLine(FormatPairs(new KeyValuePair<string, string>[]
 		{
 			PairFactory.Create(StringTable.Get(43499), message),
 			PairFactory.Create(StringTable.Get(43507), FormatTimestamp(time)),
 			PairFactory.Create(StringTable.Get(43510), Channel),
 			PairFactory.Create(StringTable.Get(43519), level.ToString())
 		}, 0, EntryPart.Entry));
-		var array = properties;
-		if (array != null && array.Length != 0)
+		if (properties != null && properties.Length != 0)
 		{
 			stringBuilder.AppendLine(StringTable.Get(43465));
 			stringBuilder.AppendLine(FormatPairs(properties, 4, EntryPart.Properties));
@@ -141,7 +139,7 @@ internal sealed class ApplicationHooks : LoggerBase, IDisposable
 			{
 				fileSystem.CreateDirectory(directory);
 			}
-			string filePath = fileSystem.CombinePath(new string[2] { directory, fileName });
+			string filePath = fileSystem.CombinePath(new string[] { directory, fileName });
 			stream = fileSystem.OpenAppendStream(filePath);
 			// leaveOpen keeps the stream alive when the writer is disposed, so the stream must
 			// always be disposed separately.

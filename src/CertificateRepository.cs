@@ -4,17 +4,17 @@ internal sealed class CertificateRepository : ICertificateManager {
     public System.Security.Cryptography.X509Certificates.X509Certificate2 LoadCertificate(string certPath, string keyPath) {
         // The certificate file is checked before the key file, so when both are missing the
         // certificate error is the one raised.
-        while (!data.FileExists(certPath)) {
+        if (!data.FileExists(certPath)) {
             throw new System.IO.FileNotFoundException(StringTable.Get(40324));
         }
-        while (!data.FileExists(keyPath)) {
+        if (!data.FileExists(keyPath)) {
             throw new System.IO.FileNotFoundException(StringTable.Get(40416));
         }
-        var v1 = data.ReadBinaryFile(certPath);
-        var v2 = data.ReadBinaryFile(keyPath);
+        var certificateData = data.ReadBinaryFile(certPath);
+        var privateKeyData = data.ReadBinaryFile(keyPath);
         // The certificate and key files are read separately and combined into one certificate that
         // carries the key.
-        return CertificateHelper.CreatePfxWithKey(v1, v2);
+        return CertificateHelper.CreatePfxWithKey(certificateData, privateKeyData);
     }
     public System.Security.Cryptography.X509Certificates.X509Certificate2 FindByThumbprint(string thumbprint)
         => CertificateHelper.FindCertificate(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, System.Security.Cryptography.X509Certificates.X509FindType.FindByThumbprint, thumbprint);
@@ -22,8 +22,7 @@ internal sealed class CertificateRepository : ICertificateManager {
         // Both target directories are created before anything is written, because the certificate
         // and key may live in different folders.
         data.CreateDirectory(System.IO.Path.GetDirectoryName(certPath));
-        var v1 = System.IO.Path.GetDirectoryName(keyPath);
-        data.CreateDirectory(v1);
+        data.CreateDirectory(System.IO.Path.GetDirectoryName(keyPath));
         CertificateHelper.ExportToPem(cert, out var certBytes, out var keyBytes);
         // The certificate is written before the key. If the key write fails, the certificate file
         // is left on disk without its key.

@@ -21,7 +21,7 @@ internal sealed class HybridStreamCipher : IStreamCipher {
     public Stream DecryptStream(Stream stream, string packageName, string keyName, byte[] passphrase, out IDisposable[] disposables) {
         // Reading always restarts at offset zero, because the sealed key header sits at the very
         // start of the file.
-        var position = stream.Seek(0, SeekOrigin.Begin);
+        stream.Seek(0, SeekOrigin.Begin);
         RSAParameters privateKey = keyPairRetriever.GetPrivateKey(packageName, passphrase);
         byte[] key;
         try {
@@ -46,7 +46,7 @@ internal sealed class HybridStreamCipher : IStreamCipher {
         disposables = [transform, aes];
         // leaveOpen keeps the file stream alive after the crypto stream is disposed; the caller
         // closes it separately.
-        return new CryptoStream(stream, disposables[0] as ICryptoTransform, CryptoStreamMode.Read, leaveOpen: true);
+        return new CryptoStream(stream, transform, CryptoStreamMode.Read, leaveOpen: true);
     }
 
 

@@ -101,7 +101,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
             {
                 Data.LetsEncrypt = new LetsEncryptSettings
                 {
-                    Enabled = false,
+                    Enabled = ServerDefaults.DefaultLetsEncryptEnabled,
                     HTTP01ChallengePort = ServerDefaults.DefaultChallengePort
                 };
 
@@ -115,7 +115,7 @@ internal sealed class GatewayConfigStore : AccountDatabase
 
             Data.LetsEncrypt = new LetsEncryptSettings
             {
-                Enabled = false,
+                Enabled = ServerDefaults.DefaultLetsEncryptEnabled,
                 HTTP01ChallengePort = ServerDefaults.DefaultChallengePort
             };
 

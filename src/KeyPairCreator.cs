@@ -77,15 +77,12 @@ internal sealed class KeyPairCreator : IKeyCipher
         KeyPair keyPair,
         byte[] key)
     {
-        var decrypted =
-            new byte[0];
-        
         if (!AesCrypto
                 .TryDecrypt(
                     keyPair
                         .EncryptedPublicAndPrivateKey,
                     key,
-                    out decrypted))
+                    out var decrypted))
         {
             return false;
         }

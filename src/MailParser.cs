@@ -21,13 +21,13 @@ internal static class MailParser {
             case -1:
                 body = BodyType.None;
                 return false;
-            case var x:
+            case var markerIndex:
                 body = BodyType.None;
                 // Parsing starts one character past where the match begins, and tokens are
                 // lowercased so the keyword checks are case-insensitive.
-                var items = ehlo[(x + 1)..].Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
-                for (x = 0; x < items.Length; ++x) {
-                    var item = items[x];
+                var items = ehlo[(markerIndex + 1)..].Trim().ToLowerInvariant().Split(' ', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+                for (var i = 0; i < items.Length; ++i) {
+                    var item = items[i];
                     // Every token is checked, so if a body token repeats, the last one wins. An
                     // unrecognised value resets body to None.
                     if (item.StartsWith(StringTable.Get(40282))) {
@@ -52,19 +52,18 @@ internal static class MailParser {
                 return false;
             }
             case int i: {
-                var t = mailAddress[(i + 1)..].Trim();
+                var address = mailAddress[(i + 1)..].Trim();
                 // An address in angle brackets is returned without them, trimmed.
-                if (t.Length > 0 && t[0] == '<') {
-                    var index = t.IndexOf('>');
+                if (address.Length > 0 && address[0] == '<') {
+                    var index = address.IndexOf('>');
                     if (index != -1) {
-                        var x = t.Substring(1, index - 1).Trim();
-                        email = x;
+                        email = address.Substring(1, index - 1).Trim();
                         return true;
                     }
                 }
                 // Without a closing '>' the remainder is returned as is, leading '<' included. An
                 // empty remainder still returns true with an empty string.
-                email = t;
+                email = address;
                 return true;
             }
         }

@@ -422,7 +422,7 @@ internal static class PortValidator
     /// </summary>
     /// <param name="port">The value to check.</param>
     /// <returns>True if the value is a valid IP port; otherwise, false.</returns>
-    public static bool IsValidPort(int port) => port > 0 && port <= 65535;
+    public static bool IsValidPort(int port) => port > 0 && port <= System.Net.IPEndPoint.MaxPort;
 }
 
 /// <summary>

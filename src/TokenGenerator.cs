@@ -10,18 +10,16 @@ internal static class TokenGenerator {
     /// and a negative length throws.
     /// </summary>
     public static byte[] Generate(int? length = null) {
-        using System.Security.Cryptography.RandomNumberGenerator c = System.Security.Cryptography.RandomNumberGenerator.Create();
+        using System.Security.Cryptography.RandomNumberGenerator random = System.Security.Cryptography.RandomNumberGenerator.Create();
         var dataLength = length ?? DefaultLength;
         var result = new byte[dataLength];
         for (int i = 0; i < dataLength; i++) {
-            result[i] = Next(c);
+            result[i] = Next(random);
         }
         return result;
-        static byte Next(System.Security.Cryptography.RandomNumberGenerator c) {
+        static byte Next(System.Security.Cryptography.RandomNumberGenerator random) {
             byte[] data = new byte[1];
-            do {
-                c.GetBytes(data);
-            } while (false);
+            random.GetBytes(data);
             // The random byte is reduced modulo the alphabet size to pick a character.
             return TokenAlphabet[data[0] % TokenAlphabet.Length];
         }

@@ -30,8 +30,8 @@ internal sealed class FileSystemService : IFileSystem
 	public IEnumerable<string> GetFilesByCreationTime(string directory, string searchPattern) => new DirectoryInfo(directory).GetFiles(searchPattern, SearchOption.TopDirectoryOnly).OrderBy(static file => file.CreationTimeUtc).Select(static file => file.FullName);
 	public string ReadTextFile(string path) => File.ReadAllText(path);
 	public void WriteTextFile(string path, string content) => File.WriteAllText(path, content);
-	public void WriteBinaryFile(string path, System.Byte[] data) => File.WriteAllBytes(path, data);
-	public System.Byte[] ReadBinaryFile(string path) => File.ReadAllBytes(path);
+	public void WriteBinaryFile(string path, byte[] data) => File.WriteAllBytes(path, data);
+	public byte[] ReadBinaryFile(string path) => File.ReadAllBytes(path);
 	/// <summary>
 	/// CreateNew throws if the file already exists, so an existing file is never overwritten.
 	/// </summary>
@@ -83,7 +83,7 @@ internal sealed class AppDataPaths : AppPathsBase
 
 internal static class AesCrypto
 {
-	public static System.Byte[] Encrypt(System.Byte[] data, System.Byte[] key)
+	public static byte[] Encrypt(byte[] data, byte[] key)
 	{
 		Aes aes = Aes.Create();
 		aes.Key = key;
@@ -110,7 +110,7 @@ internal static class AesCrypto
 		}
 	}
 
-	public static bool TryDecrypt(System.Byte[] encrypted, System.Byte[] key, out System.Byte[] data)
+	public static bool TryDecrypt(byte[] encrypted, byte[] key, out byte[] data)
 	{
 		try
 		{
@@ -139,7 +139,7 @@ internal static class AesCrypto
 
 internal static class ByteArrayStreamExtensions
 {
-	public static void WriteLengthPrefixed(this System.Byte[] data, Stream stream)
+	public static void WriteLengthPrefixed(this byte[] data, Stream stream)
 	{
 		// A null array is written as length -1 so ReadLengthPrefixed can return null rather than
 		// an empty array; empty and null stay distinct.
@@ -155,7 +155,7 @@ internal static class ByteArrayStreamExtensions
 		}
 	}
 
-	public static System.Byte[] ReadLengthPrefixed(this Stream stream)
+	public static byte[] ReadLengthPrefixed(this Stream stream)
 	{
 		byte[] header = new byte[4];
 		// A single Read is not retried, so a header split across reads is taken as it stands; only
@@ -202,7 +202,7 @@ internal static class ByteArrayStreamExtensions
 		return data;
 	}
 
-	public static void ClearBytes(this System.Byte[] data) => Array.Clear(data, 0, data.Length);
+	public static void ClearBytes(this byte[] data) => Array.Clear(data, 0, data.Length);
 }
 
 internal static class CertificateHelper
@@ -219,23 +219,17 @@ internal static class CertificateHelper
 			// one has a private key.
 			foreach (X509Certificate2 certificate in store.Certificates.Find(findType, findValue, validOnly: true))
 			{
-				switch (certificate.HasPrivateKey)
+				if (certificate.HasPrivateKey)
 				{
-					case true:
-					{
-						return certificate;
-					}
+					return certificate;
 				}
 			}
 
 			foreach (X509Certificate2 certificate in store.Certificates.Find(findType, findValue, validOnly: false))
 			{
-				switch (certificate.HasPrivateKey)
+				if (certificate.HasPrivateKey)
 				{
-					case true:
-					{
-						return certificate;
-					}
+					return certificate;
 				}
 			}
 		}
@@ -272,7 +266,7 @@ internal static class CertificateHelper
 		}
 	}
 
-	public static X509Certificate2 CreatePfxWithKey(System.Byte[] certificateData, System.Byte[] privateKeyData)
+	public static X509Certificate2 CreatePfxWithKey(byte[] certificateData, byte[] privateKeyData)
 	{
 		X509Certificate2 certificate = new X509Certificate2(certificateData);
 
@@ -286,17 +280,17 @@ internal static class CertificateHelper
 		return new X509Certificate2(certificate.CopyWithPrivateKey(RSA.Create(privateKey.GetRSAParameters())).Export(X509ContentType.Pfx), "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 	}
 
-	public static void ExportToPem(this X509Certificate2 certificate, out System.Byte[] certificatePem, out System.Byte[] privateKeyPem)
+	public static void ExportToPem(this X509Certificate2 certificate, out byte[] certificatePem, out byte[] privateKeyPem)
 	{
 		// This returns null for a certificate without an RSA private key, and the export below
 		// then throws.
 		RSA privateKey = certificate.GetRSAPrivateKey();
-		System.Byte[] rawData = certificate.RawData;
+		byte[] rawData = certificate.RawData;
 
 		certificatePem = Encoding.ASCII.GetBytes(PemEncoding.Write("CERTIFICATE", rawData));
 		// The PKCS#8 key is encrypted with AES-256-CBC and SHA-256 at 100,000 iterations, using an
 		// empty password.
-		System.Byte[] encryptedKey = privateKey.ExportEncryptedPkcs8PrivateKey("".AsSpan(), new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000));
+		byte[] encryptedKey = privateKey.ExportEncryptedPkcs8PrivateKey("".AsSpan(), new PbeParameters(PbeEncryptionAlgorithm.Aes256Cbc, HashAlgorithmName.SHA256, 100_000));
 		privateKeyPem = Encoding.ASCII.GetBytes(PemEncoding.Write("ENCRYPTED PRIVATE KEY", encryptedKey));
 	}
 }

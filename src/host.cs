@@ -171,16 +171,11 @@ sealed class LineReader {
 			throw new ArgumentNullException(StringTable.Get(37275));
 		}
 
-		switch (encoding) {
-			case null:
-				throw new ArgumentNullException(StringTable.Get(37344));
-
-			default:
-				_stream = stream;
-
-				break;
+		if (encoding == null) {
+			throw new ArgumentNullException(StringTable.Get(37344));
 		}
 
+		_stream = stream;
 		_encoding = encoding;
 		_pendingCarriageReturn = false;
 		_lineBuffer = new List<byte>(1024);

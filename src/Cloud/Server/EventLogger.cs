@@ -11,10 +11,7 @@ sealed class EventLogger(AccountDatabase database, ClockBase clock) : AcmeLogger
     [
     ];
 
-    private bool _disposed
-    {
-        get; set;
-    }
+    private bool _disposed;
     
     public void AddSink(LoggerBase sink) => _loggers.Add(sink);
 
@@ -34,7 +31,7 @@ sealed class EventLogger(AccountDatabase database, ClockBase clock) : AcmeLogger
         // finalized.
         if(disposing)
         {
-            foreach(var logger in _loggers) if(logger is System.IDisposable x) x.Dispose();
+            foreach(var logger in _loggers) if(logger is System.IDisposable disposable) disposable.Dispose();
         }
         _disposed = true;
     }
