@@ -69,7 +69,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
     private void OnAccountKeyChanged(AccountKeyType keyType, byte[] key)
     {
         // The in-memory response is updated before the database, so later requests in this run use
-        // the new key even if Save throws.
+        // the new key even if SaveAll throws.
         _challengeContext.Responses[keyType] = key;
         switch (keyType)
         {
@@ -110,7 +110,7 @@ public class CertificateRenewer : CertificateLoader, IDisposable // таск п�
         _database.SetCertificate(certificate);
         _database.SaveAll();
 
-        // The callback runs after Save, so the host gets a certificate that is already stored.
+        // The callback runs after SaveAll, so the host gets a certificate that is already stored.
         _onCertificateUpdated?.Invoke(certificate);
     }
 

@@ -21,13 +21,13 @@ internal sealed class CredentialStore(AccountDatabase configManager) : ICredenti
 			                             StringTable.Get(44155));
 
 		// Raw password bytes are wiped in the finally block once decoded, even if decoding or
-		// Release throws.
+		// SaveAll throws.
 		byte[] bytes = account.GeneratePassword();
 		try {
 			var info = new PasswordInfo {
 				Password = System.Text.Encoding.UTF8.GetString(bytes)
 			};
-			// Release runs only after a successful decode.
+			// SaveAll runs only after a successful decode.
 			database.SaveAll();
 			return info;
 		}

@@ -234,26 +234,26 @@ public static class WebHostLauncher
             return false;
             }
 
-        byte[] data;
+        byte[] password;
 
         var record = database.GetMSAUser(StringTable.Get(35413));
 
         if (record != null)
             {
-            data = record.GeneratePassword();
+            password = record.GeneratePassword();
             }
         else
             {
             Console.WriteLine(StringTable.Get(35419));
-            // When no account is found it is created, and CreateAccount returns its data through
-            // the out parameter, so data is set on both branches.
-            record = database.CreateSystemUser(StringTable.Get(35413), out data);
+            // When no account is found it is created, and CreateSystemUser returns its password
+            // through the out parameter, so password is set on both branches.
+            record = database.CreateSystemUser(StringTable.Get(35413), out password);
             }
 
         try 
             {
             database.SaveAll();
-            Console.WriteLine(StringTable.Get(35504) + System.Text.Encoding.UTF8.GetString(data));
+            Console.WriteLine(StringTable.Get(35504) + System.Text.Encoding.UTF8.GetString(password));
             Console.WriteLine();
             Console.WriteLine(StringTable.Get(35435));
             Console.ReadLine();
@@ -261,9 +261,9 @@ public static class WebHostLauncher
             } 
         finally 
             {
-            // Clears the account bytes even when Save or the console writes throw, so the data
-            // does not stay in memory.
-            ByteArrayStreamExtensions.ClearBytes(data);
+            // Clears the password bytes even when SaveAll or the console writes throw, so the
+            // password does not stay in memory.
+            ByteArrayStreamExtensions.ClearBytes(password);
             }
 		}
 
