@@ -24,7 +24,7 @@ public class AuditedControllerBase : ControllerBase
         // The user name is always the first audit entry, followed by the email and then the
         // caller's own entries.
         auditEntries.Add(PairFactory.Create("User", User.Identity.Name));
-        if ((User.Identity is ClaimsIdentity identity))
+        if (User.Identity is ClaimsIdentity identity)
         {
             // The email entry is null when no preferred_username claim is present.
             auditEntries.Add(PairFactory.Create("Email", identity.Claims.FirstOrDefault(p => p.Type == "preferred_username")?.Value));

@@ -42,7 +42,7 @@ public class BasicAuthHandler : AuthenticationHandler<AuthenticationSchemeOption
         try
         {
             var header = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(Request.Headers["Authorization"]);
-            if (header == null || String.IsNullOrEmpty(header?.Parameter))
+            if (header == null || String.IsNullOrEmpty(header.Parameter))
             {
                 return Task.FromResult(AuthenticateResult.Fail(FailureMessage));
             }
