@@ -27,7 +27,7 @@ internal static class PairFactory
 }
 
 /// <summary>
-/// Each method forwards to LogMessage with a fixed level; the params array is passed through
+/// Each method forwards to Log with a fixed level; the params array is passed through
 /// unchanged and is empty when the caller supplies no records.
 /// </summary>
 internal static class LoggerExtensions
